@@ -4,7 +4,7 @@ namespace WelraTo
     // CORE DATA - shared enums
     // =======================================================================
 
-    public enum Ease { Linear, OutQuad, InQuad, InOutCubic, OutCubic, OutBack, OutElastic, OutBounce, OutExpo, InExpo, InBack }
+    public enum Ease { Linear, OutQuad, InQuad, InOutCubic, OutCubic, OutBack, OutElastic, OutBounce, OutExpo, InExpo, InBack, InCubic }
 
     public enum Res { Credits, Ore, Steel, Propellant, Ice, Water, Oxygen, Food }
 

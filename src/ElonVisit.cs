@@ -23,9 +23,9 @@ namespace WelraTo
         const float Scale = 1f;
         public static ElonVisit Begin(Site s)
         {
-            // Only the Boca site with an HQ gets a visit. Null means no visit started, which also
+            // Only Earth with an HQ gets a visit. Null means no visit started, which also
             // happens when no pad is found.
-            if (s == null || s.id != SiteId.Boca || s.HQ == null) return null;
+            if (s == null || s.id != SiteId.Earth || s.HQ == null) return null;
             if (!FindPad(s, out Vector3 pad)) return null;
             var go = new GameObject("ElonVisit"); go.transform.SetParent(s.root, false);
             var ev = go.AddComponent<ElonVisit>(); ev.site = s; ev.pad = pad;

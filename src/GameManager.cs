@@ -433,7 +433,7 @@ namespace WelraTo
             // selection, and only then toggle pause.
             if (Input.GetKeyDown(KeyCode.Escape))
             {
-                if (placement.mode != PlaceMode.None) return;
+                if (placement.mode != Placement.Mode.None) return;
                 if (mapOpen) { hud.ShowMissions(false); return; }
                 if (selected != null || selectedColonist != null) { Select(null); return; }
                 hud.ShowPause(!hud.PauseOpen);
@@ -632,8 +632,8 @@ namespace WelraTo
             {
                 sun.transform.rotation = Quaternion.Euler(8f, 75f, 0f);
                 sun.color = new Color(1f, 0.97f, 0.92f); sun.intensity = 1.8f;
-                var probe = new UnityEngine.Rendering.SphericalHarmonicsL2(); probe.AddAmbientLight(new Color(0.03f, 0.035f, 0.05f));
-                RenderSettings.ambientProbe = probe;
+                var mapProbe = new UnityEngine.Rendering.SphericalHarmonicsL2(); mapProbe.AddAmbientLight(new Color(0.03f, 0.035f, 0.05f));
+                RenderSettings.ambientProbe = mapProbe;
                 return;
             }
             float clock = s.clock;

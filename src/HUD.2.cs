@@ -74,7 +74,7 @@ namespace WelraTo
             }
             // Foundation pads
             y -= 38;
-            padBtn = UI.Button(side, "", () => GameManager.I.placement.BeginPads());
+            padBtn = UI.Button(side, "", () => GameManager.I.placement.BeginPads(), RH.Accent);
             UI.Place(padBtn.GetComponent<RectTransform>(), new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(Pad, y), new Vector2(-28, 34));
             padBtn.label.alignment = TextAnchor.MiddleLeft;
             padBtn.label.rectTransform.offsetMin = new Vector2(12, 0);
@@ -82,7 +82,7 @@ namespace WelraTo
             padCost = UI.Label(padBtn.transform, "", 12, RH.TextHi, UI.Mono, TextAnchor.MiddleRight);
             UI.Fill(padCost.rectTransform, 0); padCost.rectTransform.offsetMax = new Vector2(-12, 0);
             padBtn.gameObject.AddComponent<Hoverable>().text = () =>
-                $"<b>FOUNDATION PADS</b>  [F]\nDrag to lay {(GameManager.I.View == Site.Zoom.Line ? "concrete" : "sintered regolith")} pads.\nBuildings fully on pads never decay and resist storms. Off-pad buildings crumble and need constant Tesla Bot repairs.";
+                $"<b>FOUNDATION PADS</b>  [F]\nDrag to lay {(GameManager.I.View == SiteId.Earth ? "concrete" : "sintered regolith")} pads.\nBuildings fully on pads never decay and resist storms. Off-pad buildings crumble and need constant Tesla Bot repairs.";
 
             // Scroll area for cards
             var vp = UI.Rect(side, "Viewport");
@@ -153,7 +153,7 @@ namespace WelraTo
             {
                 if (Category(def) != cat) continue;
                 var d = def;
-                var b = UI.Button(gridContent, "", () => GameManager.I.placement.BeginBuild(d));
+                var b = UI.Button(gridContent, "", () => GameManager.I.placement.BeginBuild(d), RH.Accent);
                 b.invert = false;
                 var (cl, th, ln) = Card(b, d);
                 b.gameObject.AddComponent<Hoverable>().text = () =>
@@ -271,7 +271,7 @@ namespace WelraTo
             infoExtra.alignment = TextAnchor.LowerLeft;
 
             UI.Rule(info, -248, 18, 0.15f);
-            infoToggle = UI.Button(info, "DISABLE", () => { if (infoB != null) infoB.enabledByPlayer = !infoB.enabledByPlayer; });
+            infoToggle = UI.Button(info, "DISABLE", () => { if (infoB != null) infoB.enabledByPlayer = !infoB.enabledByPlayer; }, RH.Accent);
             UI.Place(infoToggle.GetComponent<RectTransform>(), new Vector2(0, 0), new Vector2(0, 0), new Vector2(0, 0), new Vector2(16, 12), new Vector2(108, 34));
             // The building is held in a local before deselecting, so the demolish still reaches it
             // if Select(null) clears infoB. The HQ can never be demolished.
@@ -297,12 +297,12 @@ namespace WelraTo
             {
                 // Steel: 220 at the Earth complex, 180 elsewhere. Credits follow on the next line:
                 // 600 or 450.
-                float cost = s.id == SiteId.EarthLaunchComplex ? 220 : 180;
-                float cr = s.id == SiteId.EarthLaunchComplex ? 600 : 450;
+                float cost = s.id == SiteId.Earth ? 220 : 180;
+                float cr = s.id == SiteId.Earth ? 600 : 450;
                 // shipBuild of 0 or more means an assembly is running. The checks run before
                 // Spend, so a refused start costs nothing.
                 if (s.shipBuild >= 0) { Toast("Already assembling a Starship", RH.Gold); return; }
-                if (s.LaunchSite() == null) { Toast($"Build a {(s.id == SiteId.EarthLaunchComplex ? "Launch Tower" : "Lunar Launch Pad")} first", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
+                if (s.LaunchSite() == null) { Toast($"Build a {(s.id == SiteId.Earth ? "Launch Tower" : "Lunar Launch Pad")} first", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
                 if (!s.CanAfford(cr, cost)) { Toast($"Need ${cr} and {cost} steel", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
                 s.Spend(cr, cost); s.shipBuild = 0;
                 Juice.FloatText(b.Top, "STARSHIP ASSEMBLY STARTED", RH.White, 1.1f); FX.Sparks(b.Top, RH.Gold, 40, 8);

@@ -284,7 +284,7 @@ namespace WelraTo
                 // had.
                 prevSpeed = gm.Speed;
                 gm.SetSpeed(0);
-                Audio.I?.Duck(0.4f);
+                Audio.I?.Duck(0.4f, 1f);
             }
             else
             {

@@ -107,8 +107,6 @@ namespace WelraTo
         };
         readonly System.Collections.Generic.List<RectTransform> menuButtons = new System.Collections.Generic.List<RectTransform>();
 
-        class Floater { public Text t; public Vector3 world; public float age, life, scale; public Color c; }
-        class Marker { public RectTransform rt; public Text txt; public Image icon; }
         class ResChip { public RectTransform rt; public Text value, rate, name; public RollingNumber num = new RollingNumber(); public float last; public float flash; }
         class Notif { public RectTransform rt; public CanvasGroup cg; public float age; }
 
@@ -551,6 +549,215 @@ namespace WelraTo
             launchBtn.interactable = reason == null;
             // The ready button breathes by ±1.5%, one cycle about every 1.26 s.
             if (reason == null) { launchBtn.transform.localScale = Vector3.one * (1f + Mathf.Sin(Time.unscaledTime * 5f) * 0.015f); }
+        }
+
+        // ---------- mission control: panel, map and planner helpers -----------
+
+        /// Only this sets GameManager.mapOpen. It keeps cargo and planTo: DoLaunch closes the
+        /// panel before it copies them.
+        public void ShowMissions(bool on)
+        {
+            var gm = GameManager.I;
+            gm.mapOpen = on;
+            mapCam.enabled = on;
+            if (on)
+            {
+                missions.gameObject.SetActive(true);
+                missionsCG.alpha = 0; Tween.Fade(missionsCG, 1, .25f);
+                gm.placement.Cancel();
+                ShowTooltip(null);
+                RefreshMissions();
+                Audio.Play(Sfx.Whoosh, 0.5f, 1.2f);
+            }
+            else if (missions.gameObject.activeSelf)
+            {
+                Tween.Fade(missionsCG, 0, .2f, Ease.OutQuad, true, () => missions.gameObject.SetActive(false));
+            }
+        }
+
+        void BuildMissions()
+        {
+            // Covers everything under the top bar, which stays usable; the opaque backing keeps
+            // clicks off the world while planning.
+            missions = UI.Panel(gameRoot, "Missions", new Color(0.01f, 0.012f, 0.02f, 0.96f), 0, true).rectTransform;
+            UI.Place(missions, Vector2.zero, Vector2.one, new Vector2(.5f, 0), Vector2.zero, new Vector2(0, -TopH));
+            missionsCG = missions.gameObject.AddComponent<CanvasGroup>();
+            const float PW = 560f;   // planner column
+
+            // The map fills the left, above the flight list; labels share its rect, as
+            // PlaceLabel assumes.
+            var mi = UI.Fill(UI.Rect(missions, "Map"));
+            mi.offsetMin = new Vector2(Pad, 236); mi.offsetMax = new Vector2(-(PW + 2 * Pad), -Pad);
+            mapImage = mi.gameObject.AddComponent<RawImage>();
+            mapImage.raycastTarget = false;
+            mapLabels = UI.Fill(UI.Rect(mi, "Labels"));
+
+            // The bodies sit far off every site (RH.MapOrigin), out of the main camera's range.
+            mapRoot = new GameObject("MissionMap").transform;
+            mapRoot.position = RH.MapOrigin;
+            Transform Body(SiteId s, Vector3 at, float size)
+            {
+                var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                go.name = RH.SiteName(s);
+                Destroy(go.GetComponent<Collider>());
+                go.transform.SetParent(mapRoot, false);
+                go.transform.localPosition = at;
+                go.transform.localScale = Vector3.one * size;
+                go.GetComponent<Renderer>().sharedMaterial = Mats.Lit(Color.white, 0f, 0.3f, Mats.Planet(s, 256, 128));
+                return go.transform;
+            }
+            // Sizes match the label heights UpdateMissions uses (radius plus a few units).
+            mEarth = Body(SiteId.Earth, new Vector3(-68, 0, 4), 22f);
+            mMoon = Body(SiteId.Moon, new Vector3(-36, 0, 20), 8f);
+            mMars = Body(SiteId.Mars, new Vector3(72, 0, -6), 14f);
+            earthLbl = MapLabel(RH.SiteName(SiteId.Earth), RH.SiteAccent(SiteId.Earth));
+            moonLbl = MapLabel(RH.SiteName(SiteId.Moon), RH.SiteAccent(SiteId.Moon));
+            marsLbl = MapLabel(RH.SiteName(SiteId.Mars), RH.SiteAccent(SiteId.Mars));
+
+            // Off until the map opens; FitMapTexture gives it its target.
+            var camGO = new GameObject("MapCamera");
+            mapCam = camGO.AddComponent<Camera>();
+            mapCam.enabled = false;
+            mapCam.clearFlags = CameraClearFlags.SolidColor;
+            mapCam.backgroundColor = new Color(0.005f, 0.006f, 0.012f, 1f);
+            mapCam.fieldOfView = 45f; mapCam.nearClipPlane = 1f; mapCam.farClipPlane = 600f;
+            camGO.transform.position = RH.MapOrigin + new Vector3(0, 70f, -125f);
+            camGO.transform.LookAt(RH.MapOrigin + new Vector3(0, -6f, 6f));
+            if (RP.HD) HDRender.SetupOffscreenCamera(mapCam, mapCam.backgroundColor, true);
+
+            // Rows size themselves by height (RefreshMissions); the group only stacks them.
+            flightList = UI.Rect(missions, "Flights");
+            UI.Place(flightList, Vector2.zero, new Vector2(1, 0), Vector2.zero, new Vector2(Pad, Pad), new Vector2(-(PW + 3 * Pad), 208));
+            var vl = flightList.gameObject.AddComponent<VerticalLayoutGroup>();
+            vl.spacing = 6; vl.childAlignment = TextAnchor.UpperLeft;
+            vl.childControlWidth = true; vl.childForceExpandWidth = true;
+            vl.childControlHeight = false; vl.childForceExpandHeight = false;
+
+            plannerRoot = UI.Glass(missions, "Planner", 4).rectTransform;
+            UI.Place(plannerRoot, new Vector2(1, 0), new Vector2(1, 1), new Vector2(1, .5f), new Vector2(-Pad, 0), new Vector2(PW, -2 * Pad));
+            planFrom = UI.Label(plannerRoot, "", 18, RH.TextHi, UI.Bold, TextAnchor.UpperLeft);
+            UI.Place(planFrom.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, -18), new Vector2(-40, 52));
+
+            // Two destinations; UpdatePlanner names and enables them every frame.
+            float bw = (PW - 50) / 2;
+            for (int i = 0; i < 2; i++)
+            {
+                int k = i;
+                var b = UI.Button(plannerRoot, "", () =>
+                {
+                    var to = Dests(Origin())[k];
+                    // Cargo planned for another route is cleared.
+                    if (to != planTo) { planTo = to; ResetCargo(); }
+                }, RH.Accent, 20, UI.Head);
+                UI.Place(b.GetComponent<RectTransform>(), new Vector2(0, 1), new Vector2(0, 1), new Vector2(0, 1), new Vector2(20 + i * (bw + 10), -78), new Vector2(bw, 44));
+                destBtns.Add(b);
+            }
+            planKit = UI.Label(plannerRoot, "", 15, RH.Gold, UI.Bold);
+            UI.Place(planKit.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, -130), new Vector2(-40, 24));
+
+            // One row per shipped resource (slot 0, credits, never flies). The buttons carry the
+            // resource so each label is distinct.
+            float y = -164;
+            for (int r = 1; r < 8; r++)
+            {
+                var res = (Res)r;
+                var row = UI.Rect(plannerRoot, "Cargo_" + res);
+                UI.Place(row, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y), new Vector2(-40, 34));
+                var val = PlanRow(row, RH.ResName(res).ToUpper(), RH.ResColor(res), RH.ResShort(res), () => Adjust(res, -1), () => Adjust(res, 1));
+                cargoVals[res] = val;
+                cargoRows[res] = row;
+                y -= 40;
+            }
+            var crewRow = UI.Rect(plannerRoot, "Crew");
+            UI.Place(crewRow, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y), new Vector2(-40, 34));
+            planCrew = PlanRow(crewRow, "CREW", RH.TextHi, "CREW",
+                () => { crew = Mathf.Clamp(crew - 1, 0, 6); Tween.Punch(planCrew.transform, 0.25f, 0.25f); },
+                () => { crew = Mathf.Clamp(crew + 1, 0, 6); Tween.Punch(planCrew.transform, 0.25f, 0.25f); });
+            y -= 50;
+
+            planCargo = UI.Label(plannerRoot, "", 15, RH.TextHi, UI.Mono);
+            UI.Place(planCargo.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y), new Vector2(-40, 22));
+            UI.Place(UI.Bar(plannerRoot, RH.W(0.12f), RH.Cyan, out planCargoFill).rectTransform,
+                new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y - 26), new Vector2(-40, 4));
+            planFuel = UI.Label(plannerRoot, "", 16, RH.TextHi, UI.Body, TextAnchor.UpperLeft);
+            UI.Place(planFuel.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y - 42), new Vector2(-40, 46));
+            planRisk = UI.Label(plannerRoot, "", 16, RH.TextHi, UI.Body, TextAnchor.UpperLeft);
+            UI.Place(planRisk.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y - 92), new Vector2(-40, 24));
+            planReason = UI.Label(plannerRoot, "", 16, RH.Red, UI.Bold, TextAnchor.UpperLeft);
+            UI.Place(planReason.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y - 124), new Vector2(-40, 46));
+
+            UI.Place(UI.Button(plannerRoot, "SUGGEST", () => SuggestCargo(true), RH.Accent, 18, UI.Head).GetComponent<RectTransform>(),
+                new Vector2(0, 0), new Vector2(0, 0), new Vector2(0, 0), new Vector2(20, 90), new Vector2(200, 44));
+            UI.Place(UI.Button(plannerRoot, "CLOSE", () => ShowMissions(false), RH.Accent, 18, UI.Head).GetComponent<RectTransform>(),
+                new Vector2(1, 0), new Vector2(1, 0), new Vector2(1, 0), new Vector2(-20, 90), new Vector2(200, 44));
+            launchBtn = UI.Button(plannerRoot, "LAUNCH STARSHIP", DoLaunch, RH.Accent, 26, UI.Head);
+            launchBtn.filled = true;
+            UI.Place(launchBtn.GetComponent<RectTransform>(), new Vector2(0, 0), new Vector2(1, 0), new Vector2(.5f, 0), new Vector2(0, 20), new Vector2(-40, 56));
+
+            missions.gameObject.SetActive(false);
+
+            // A named row with its value and -/+ buttons; returns the value text.
+            Text PlanRow(RectTransform row, string name, Color c, string tag, System.Action less, System.Action more)
+            {
+                UI.Place(UI.Label(row, name, 15, c, UI.Head).rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(0, .5f), Vector2.zero, new Vector2(150, 0));
+                var val = UI.Label(row, "", 16, RH.TextHi, UI.Mono, TextAnchor.MiddleRight);
+                UI.Fill(val.rectTransform);
+                val.rectTransform.offsetMin = new Vector2(150, 0); val.rectTransform.offsetMax = new Vector2(-170, 0);
+                UI.Place(UI.Button(row, "- " + tag, less, RH.Accent, 16, UI.Head).GetComponent<RectTransform>(),
+                    new Vector2(1, .5f), new Vector2(1, .5f), new Vector2(1, .5f), new Vector2(-80, 0), new Vector2(74, 34));
+                UI.Place(UI.Button(row, "+ " + tag, more, RH.Accent, 16, UI.Head).GetComponent<RectTransform>(),
+                    new Vector2(1, .5f), new Vector2(1, .5f), new Vector2(1, .5f), Vector2.zero, new Vector2(74, 34));
+                return val;
+            }
+        }
+
+        /// Mars has no tower or pad, so with no ship parked there the plan starts from Earth.
+        Site Origin()
+        {
+            var gm = GameManager.I; var v = gm.CurrentSite;
+            return v.id == SiteId.Mars && v.parkedShips.Count == 0 ? gm.Site(SiteId.Earth) : v;
+        }
+
+        /// The two other sites, onward first: the first is the fallback when the plan is not
+        /// allowed.
+        SiteId[] Dests(Site from)
+        {
+            if (from.id == SiteId.Earth) return new[] { SiteId.Moon, SiteId.Mars };
+            if (from.id == SiteId.Moon) return new[] { SiteId.Mars, SiteId.Earth };
+            return new[] { SiteId.Earth, SiteId.Moon };
+        }
+
+        /// A settled site is always reachable; an unsettled one only on its settlement-kit route.
+        /// Softer limits are CanLaunch's, shown in planReason.
+        bool DestOk(Site from, SiteId to) =>
+            to != from.id && (GameManager.I.Site(to).unlocked || KitFor(from, to) != "");
+
+        /// In place: DoLaunch hands a copy to Launch. Crew is left as planned.
+        void ResetCargo()
+        {
+            for (int i = 0; i < cargo.Length; i++) cargo[i] = 0f;
+        }
+
+        /// A label on the map overlay, anchored bottom-left as PlaceLabel positions it; each is
+        /// its own object so a flight's label can be destroyed with it.
+        Text MapLabel(string text, Color c)
+        {
+            var t = UI.Label(mapLabels, text, 20, c, UI.Head, TextAnchor.LowerCenter);
+            UI.Place(t.rectTransform, Vector2.zero, Vector2.zero, new Vector2(.5f, 0), Vector2.zero, new Vector2(300, 70));
+            var sh = t.gameObject.AddComponent<Shadow>();
+            sh.effectColor = new Color(0, 0, 0, 0.8f);
+            sh.effectDistance = new Vector2(2, -2);
+            return t;
+        }
+
+        /// A point on the route from a to b, bulging sideways in the map plane and zero at both
+        /// ends. The side follows the direction of travel, so a route flown back with the height
+        /// negated keeps to the same lane.
+        Vector3 ArcPoint(Vector3 a, Vector3 b, float height, float t)
+        {
+            t = Mathf.Clamp01(t);
+            Vector3 side = Vector3.Cross(b - a, Vector3.up).normalized;
+            return Vector3.Lerp(a, b, t) + side * height * 4f * t * (1f - t);
         }
     }
 }

@@ -117,7 +117,7 @@ namespace WelraTo
             markerLayer = UI.Fill(UI.Rect(root, "Markers"), 0);
             floatLayer = UI.Fill(UI.Rect(root, "FloatText"), 0);
 
-            vignette = UI.Panel(root, "Vignette", new Color(0, 0, 0, 0.35f));
+            vignette = UI.Panel(root, "Vignette", new Color(0, 0, 0, 0.35f), UI.Radius, false);
             vignette.sprite = Mats.Vignette(); vignette.type = Image.Type.Simple;
             UI.Fill((RectTransform)vignette.transform, 0);
 

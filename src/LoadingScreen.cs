@@ -113,7 +113,7 @@ namespace WelraTo
         }
 
         /// <summary>Push the bar forward. It never moves backwards.</summary>
-        public void Set(float progress, string step)
+        public void Set(float progress, string step = null)
         {
             // Out-of-range progress is clamped, and a lower value than before is ignored.
             target = Mathf.Max(target, Mathf.Clamp01(progress));

@@ -38,6 +38,7 @@ namespace WelraTo
             if (!parts.TryGetValue(m, out var list)) { list = new List<CombineInstance>(); parts[m] = list; order.Add(m); }
             list.Add(new CombineInstance { mesh = mesh, transform = Matrix4x4.TRS(pos, rot, scale) });
         }
+        public void Add(Mesh mesh, Material m, Vector3 pos, Quaternion rot) => Add(mesh, m, pos, rot, Vector3.one);
         public void Box(Vector3 c, Vector3 size, Material m, Vector3 euler = default, float bevel = 0.015f) { Add(KitPro.BevelBoxMesh(size, bevel), m, c, Quaternion.Euler(euler), Vector3.one); }
         public void Cyl(Vector3 bottom, float r, float h, Material m, Vector3 euler = default, int seg = 16) { Add(KitPro.CylMesh(r, h, seg), m, bottom, Quaternion.Euler(euler), Vector3.one); }
         /// <summary>

@@ -81,8 +81,8 @@ namespace WelraTo
         /// <summary>Spawn a rover at a surface entrance and send it off across the map.</summary>
         public static Rover Spawn(Site s)
         {
-            // Orbit sites have no surface, so no rover.
-            if (s == null || s.id == SiteId.Orbit) return null;
+            // Earth gets no rovers; they are for the Moon and Mars.
+            if (s == null || s.id == SiteId.Earth) return null;
             var kind = s.id == SiteId.Mars ? RoverKind.Mars : RoverKind.Moon;
 
             // Grade the candidate paths and keep the one that crosses the least terrain.

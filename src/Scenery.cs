@@ -52,7 +52,7 @@ namespace WelraTo
                     float mid = Mathf.PerlinNoise(x0 * 0.08f + seed, z0 * 0.08f - seed);
                     float micro = Mathf.PerlinNoise(x0 * 0.3f - seed, z0 * 0.3f + seed);
                     Color c;
-                    if (id == SiteId.Island)
+                    if (id == SiteId.Earth)
                     {
                         var sand      = Color.Lerp(new Color(0.80f, 0.76f, 0.66f), new Color(0.72f, 0.68f, 0.58f), mid * 0.7f + micro * 0.3f);
                         var scrub     = Color.Lerp(new Color(0.42f, 0.40f, 0.34f), new Color(0.36f, 0.36f, 0.31f), micro);
@@ -140,7 +140,7 @@ namespace WelraTo
             dn.SetPixels32(nc);
             dn.Apply(true);
 
-            var mat = Mats.Lit(Color.white, 0f, id == SiteId.Island ? 0.18f : 0.06f, tex);
+            var mat = Mats.Lit(Color.white, 0f, id == SiteId.Earth ? 0.18f : 0.06f, tex);
             Mats.SetDetail(mat, dt, dn, 0.45f, 0.6f, size / 9.7f);
             return mat;
         }
@@ -528,9 +528,9 @@ namespace WelraTo
                     // by 1500 m out; at 650 m the bias is about 0.43.
                     float rr = Mathf.Clamp01(levels[li] / 1500f);             // roundness bias
                     p = Vector2.Lerp(p, p.normalized * r, rr);
-                    // At 650 m rr is about 0.43, so non-island sites drop roughly 5.6 m; at 1500 m
+                    // At 650 m rr is about 0.43, so non-Earth sites drop roughly 5.6 m; at 1500 m
                     // and beyond the full 30 m.
-                    float hgt = gen(p.x, p.y) - 0.06f - (s.id == SiteId.Island ? 0f : rr * rr * 30f); // other sites sink toward the horizon
+                    float hgt = gen(p.x, p.y) - 0.06f - (s.id == SiteId.Earth ? 0f : rr * rr * 30f); // other sites sink toward the horizon
                     verts.Add(new Vector3(p.x, hgt, p.y));
                     // UVs map the ±N1 square to 0..1 for the shared far macro material.
                     uvs.Add(new Vector2(p.x / (2 * N1) + 0.5f, p.y / (2 * N1) + 0.5f));

@@ -96,7 +96,7 @@ namespace WelraTo
             var padRend = padObj.AddComponent<MeshRenderer>();
             padRend.sharedMaterial = padMat = Surf.AddDetail(
                 Mats.Lit(id == SiteId.Earth ? new Color(.7f, .7f, .68f) : id == SiteId.Moon ? new Color(.55f, .55f, .57f) : new Color(.55f, .36f, .27f),
-                         0.05f, 0.25f, PadTexture()), "Concrete012");
+                         0.05f, 0.25f, PadTexture()), "Concrete012", 1f);
             padRend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             HDRender.MarkGround(padRend);
             weather = gameObject.AddComponent<SiteWeather>();
@@ -368,10 +368,10 @@ namespace WelraTo
             }
             if (id == SiteId.Earth)
             {
-                Scenery.Ocean(this, sceneryRoot);
-                Scenery.Lagoon(this, sceneryRoot);
+                Scenery.Ocean(this, sceneryRoot, 0f);
+                Scenery.Lagoon(this, sceneryRoot, LagoonLevel);
                 // When HD builds its own sea, the legacy sea meshes are hidden under it.
-                if (HDWater.Build(this))
+                if (HDWater.Build(this, 0f, LagoonLevel))
                 {
                     // Only direct children of sceneryRoot are matched by name.
                     foreach (var name in new[] { "Ocean", "OceanFar", "OceanSide", "Lagoon" })
@@ -458,8 +458,8 @@ namespace WelraTo
         public static Vector2Int FootprintMin(Vector3 localCentre, Vector2Int size)
         {
             // same snap as Nav.SnapCenter — cells STRADDLE the origin, footprints follow cell edges
-            int x0 = Mathf.RoundToInt(localCentre.x / Grid.CellSize - size.x / 2f) + Grid.Half;
-            int y0 = Mathf.RoundToInt(localCentre.z / Grid.CellSize - size.y / 2f) + Grid.Half;
+            int x0 = Mathf.RoundToInt(localCentre.x / Grid.Cell - size.x / 2f) + Grid.N / 2;
+            int y0 = Mathf.RoundToInt(localCentre.z / Grid.Cell - size.y / 2f) + Grid.N / 2;
             return new Vector2Int(x0, y0);
         }
 
@@ -471,16 +471,16 @@ namespace WelraTo
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
             var tris = new List<int>();
-            // Loops Grid.Count over a 64×64 array, so Grid.Count must not exceed 64.
-            for (int x = 0; x < Grid.Count; x++)
-                for (int y = 0; y < Grid.Count; y++)
+            // Loops Grid.N over a 64×64 array, so Grid.N must not exceed 64.
+            for (int x = 0; x < Grid.N; x++)
+                for (int y = 0; y < Grid.N; y++)
                 {
                     if (!pads[x, y]) continue;
                     Vector3 c = Grid.CellCentre(x, y);
                     // Each pad is flat at its centre's height, so on a slope its corners sit above
                     // or below the ground.
                     float h = HeightAt(Origin + c) - Origin.y;
-                    float r = Grid.CellSize * 0.5f;
+                    float r = Grid.Cell * 0.5f;
                     int b = verts.Count;
                     verts.Add(new Vector3(c.x - r, h, c.z - r));
                     verts.Add(new Vector3(c.x - r, h, c.z + r));

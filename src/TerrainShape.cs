@@ -32,7 +32,7 @@ namespace WelraTo
             f.res = Mathf.CeilToInt(extent / f.cell) + 1;
             // Earth fills only the cap grid and the other sites only the add grid, so the other
             // accessor returns its neutral value.
-            if (id == SiteId.EarthBase) Waterways(f);
+            if (id == SiteId.Earth) Waterways(f);
             else if (id == SiteId.Moon) Craters(f, 7, 150, 46f);
             else Craters(f, 19, 26, 60f);
             return f;

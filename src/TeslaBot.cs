@@ -289,7 +289,7 @@ namespace WelraTo
                 var p = transform.position + transform.forward * 0.7f + Vector3.up * 1.2f;
                 FX.Sparks(p, job.Built ? new Color(0.5f,0.85f,1f) : new Color(1f,0.75f,0.3f), 6, 4f);
                 if (Random.value < 0.35f && (GameManager.I.rig.cam.transform.position - p).magnitude < 90f)
-                    Audio.Play(job.Built ? Sfx.Repair : Sfx.Build, 0.25f, Random.Range(0.9f,1.2f), 0.06f);
+                    Audio.Play(job.Built ? Sfx.Weld : Sfx.Build, 0.25f, Random.Range(0.9f,1.2f), 0.06f);
             }
         }
 

@@ -19,7 +19,7 @@ namespace WelraTo
         static readonly Vector3 Stage = new Vector3(0, -3000, 0);
 
         /// <summary>Fires onEach(defId, sprite) as each one finishes.</summary>
-        public static IEnumerator RenderAll(SiteId site, List<BuildingDef> defs, System.Action<string, Sprite> onEach)
+        public static IEnumerator RenderAll(SiteId site, List<BuildingDef> defs, System.Action<string, Sprite> onEach = null)
         {
             // Cached sprites are reported at once, even while another call holds the camera.
             foreach (var d in defs) if (cache.TryGetValue(d.id, out var sp)) onEach?.Invoke(d.id, sp);

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 namespace WelraTo
 {
-public enum Ease
-{
-    Linear, OutQuad, InQuad, InOutCubic, OutCubic, OutBack, InBack,
-    OutElastic, OutBounce, OutExpo, InExpo
-}
 /// <summary>Hand-rolled tweens — one lerp loop replaces dozens of hand-written
 /// coroutines. Runs on a DontDestroyOnLoad object so it survives scene loads.
 /// Per-(target, channel) a new tween cancels the previous one: re-triggering
@@ -46,6 +41,7 @@ public class Tween : MonoBehaviour
             case Ease.InQuad: return t * t;
             case Ease.InOutCubic: return t < 0.5f ? 4f * t * t * t : 1f - Mathf.Pow(-2f * t + 2f, 3f) / 2f;
             case Ease.OutCubic: return 1f - Mathf.Pow(1f - t, 3f);
+            case Ease.InCubic: return t * t * t;
             case Ease.OutBack:
             {   // c1=1.70158 -> c3=2.70158
                 const float c3 = 2.70158f;

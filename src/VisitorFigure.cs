@@ -117,7 +117,7 @@ namespace WelraTo
                 // Half the larger footprint side plus 1.6 m. For example, a 4 x 6 building gives 3
                 // + 1.6 = 4.6 m.
                 float standoff = Mathf.Max(b.def.WorldSize.x, b.def.WorldSize.z) * 0.5f + 1.6f;
-                target = Nav.FreeSpot(site, site.Ground(bp + dir * standoff));
+                target = Nav.FreeSpot(site, site.Ground(bp + dir * standoff), 0);
                 looking = b;
                 st = St.Walk;
                 return;

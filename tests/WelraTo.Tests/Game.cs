@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Headless;
+using WelraTo.Player;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelraTo.Tests
+{
+    /// <summary>
+    /// One game a test process, as in the Unity player: booted once, then driven through the
+    /// start's commands. Campaigns are begun from the main menu the way a player does.
+    /// </summary>
+    public static class Game
+    {
+        static bool booted;
+
+        public static GameManager GM => GameManager.I;
+
+        public static void Boot()
+        {
+            if (booted) return;
+            booted = true;
+            // A folder of the run's own, so no earlier save is continued.
+            var dir = Path.Combine(Path.GetTempPath(), "welrato-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+            Commands.Boot();
+            Until(() => !LoadingScreen.Visible && Shows("NEW CAMPAIGN"), 120);
+        }
+
+        /// <summary>Runs frames until the condition holds; fails after the given seconds of real time.</summary>
+        public static void Until(Func<bool> done, float seconds)
+        {
+            for (int i = 0; i < seconds * 60; i++)
+            {
+                if (done()) return;
+                UnityEngine.Headless.Player.RunFrames(1);
+            }
+            Assert.True(done(), "timed out; the screen shows:\n" + string.Join("\n", Commands.Screen()));
+        }
+
+        public static bool Shows(string text) => Commands.Screen().Any(l => l.Substring(12).Contains(text, StringComparison.OrdinalIgnoreCase));
+
+        public static void Do(params string[] lines)
+        {
+            foreach (var l in lines) Commands.Run(l);
+        }
+
+        /// <summary>From wherever the game is, back to the menu and into a fresh campaign on Earth.</summary>
+        public static void NewCampaign()
+        {
+            Boot();
+            if (GM.Playing)
+            {
+                GM.ReturnToMenu();
+                Until(() => !GM.Playing && !LoadingScreen.Visible && Shows("NEW CAMPAIGN"), 60);
+            }
+            Do("press NEW CAMPAIGN");
+            Until(() => GM.Playing && !LoadingScreen.Visible && Shows("STAGE 1"), 60);
+        }
+    }
+}
