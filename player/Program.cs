@@ -139,7 +139,7 @@ namespace WelraTo.Player
             return (Vector2)(c[0] + c[2]) * 0.5f;
         }
 
-        /// <summary>Texts that are active, on an enabled canvas, with alpha above 0 through their groups.</summary>
+        /// <summary>Texts that are active, on an enabled canvas and on the screen, with alpha above 0 through their groups.</summary>
         static IEnumerable<Text> Visible()
         {
             foreach (var t in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
@@ -151,7 +151,9 @@ namespace WelraTo.Player
                     alpha *= g.alpha;
                     if (g.ignoreParentGroups) break;
                 }
-                if (alpha > 0f) yield return t;
+                var c = Centre(t.rectTransform);
+                // Off the screen (a slid-away sidebar) is not shown.
+                if (alpha > 0f && c.x >= 0f && c.y >= 0f && c.x <= UnityEngine.Screen.width && c.y <= UnityEngine.Screen.height) yield return t;
             }
         }
     }
