@@ -284,7 +284,7 @@ namespace UnityEngine.EventSystems
     public class StandaloneInputModule : BaseInputModule
     {
         readonly PointerEventData[] data = new PointerEventData[3];
-        bool started;
+        bool hasPosition;
 
         public override bool IsPointerOverGameObject(int pointerId)
         {
@@ -300,11 +300,11 @@ namespace UnityEngine.EventSystems
                 if (data[b] == null) data[b] = new PointerEventData(es) { button = (PointerEventData.InputButton)b, pointerId = -1 - b };
                 var d = data[b];
                 d.Reset();
-                d.delta = started ? pos - d.position : Vector2.zero;
+                d.delta = hasPosition ? pos - d.position : Vector2.zero;
                 d.position = pos;
                 d.scrollDelta = b == 0 ? Input.mouseScrollDelta : Vector2.zero;
             }
-            started = true;
+            hasPosition = true;
             var hit = EventSystem.RaycastTop(pos);
             int threshold = es != null ? es.pixelDragThreshold : 10;
 
