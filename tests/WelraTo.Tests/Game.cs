@@ -49,15 +49,19 @@ namespace WelraTo.Tests
             foreach (var l in lines) Commands.Run(l);
         }
 
-        /// <summary>From wherever the game is, back to the menu and into a fresh campaign on Earth.</summary>
-        public static void NewCampaign()
+        /// <summary>From wherever the game is, back to the main menu.</summary>
+        public static void MainMenu()
         {
             Boot();
-            if (GM.Playing)
-            {
-                GM.ReturnToMenu();
-                Until(() => !GM.Playing && !LoadingScreen.Visible && Shows("NEW CAMPAIGN"), 60);
-            }
+            if (!GM.Playing) return;
+            GM.ReturnToMenu();
+            Until(() => !GM.Playing && !LoadingScreen.Visible && Shows("NEW CAMPAIGN"), 60);
+        }
+
+        /// <summary>From wherever the game is, into a fresh campaign on Earth.</summary>
+        public static void NewCampaign()
+        {
+            MainMenu();
             Do("press NEW CAMPAIGN");
             Until(() => GM.Playing && !LoadingScreen.Visible && Shows("STAGE 1"), 60);
         }

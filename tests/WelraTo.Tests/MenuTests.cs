@@ -8,7 +8,7 @@ namespace WelraTo.Tests
         [Fact]
         public void BootShowsTheMainMenuAndNewCampaignStartsOnEarth()
         {
-            Game.Boot();
+            Game.MainMenu();
             Assert.True(Game.Shows("QUIT"));
             Assert.False(Game.GM.Playing);
             Game.NewCampaign();

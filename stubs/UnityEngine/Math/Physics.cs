@@ -362,12 +362,14 @@ namespace UnityEngine
                     Vector3 p = Vector3.Cross(d, e2);
                     float det = Vector3.Dot(e1, p);
                     if (det < 1e-12f) continue;
+                    // A small margin keeps shared edges and vertices watertight under rounding.
+                    float tol = det * 1e-3f;
                     Vector3 s = o - a;
                     float u = Vector3.Dot(s, p);
-                    if (u < 0f || u > det) continue;
+                    if (u < -tol || u > det + tol) continue;
                     Vector3 q = Vector3.Cross(s, e1);
                     float v = Vector3.Dot(d, q);
-                    if (v < 0f || u + v > det) continue;
+                    if (v < -tol || u + v > det + tol) continue;
                     float t = Vector3.Dot(e2, q) / det;
                     if (t >= 0f && t < best) { best = t; bestTri = i; }
                 }
