@@ -43,7 +43,6 @@ namespace UnityEngine
         }
 
         /// <summary>Forgets the loaded values so the next read goes back to the file.</summary>
-        internal static void Unload() { s_Data = null; }
 
         static void Write()
         {

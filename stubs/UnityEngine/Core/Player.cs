@@ -106,22 +106,6 @@ namespace UnityEngine
                 coroutines.RemoveAll(c => c.done);
             }
         }
-
-        /// <summary>Destroys every object at once and empties the loop.</summary>
-        internal static void Reset()
-        {
-            foreach (var g in GameObject.Live().ToArray())
-                if (!g.dead && g.tr.parentT == null) g.DestroyNow();
-            foreach (var g in GameObject.Live().ToArray()) g.DestroyNow();
-            GameObject.Live();
-            firstUpdates.Clear(); updates.Clear(); lateUpdates.Clear(); pendingStarts.Clear();
-            foreach (var c in coroutines) c.done = true;
-            coroutines.Clear(); pendingDestroys.Clear(); timedDestroys.Clear();
-            behavioursDirty = coroutinesDirty = inEndOfFrame = false;
-            Time.Reset();
-            Application.quitRequested = false;
-            PlayerPrefs.Unload();
-        }
     }
 }
 
@@ -177,9 +161,6 @@ namespace UnityEngine.Headless
 
         /// <summary>Whether Application.Quit was called.</summary>
         public static bool Quit => Application.quitRequested;
-
-        /// <summary>Destroys every object, stops every coroutine and resets time, so a test can boot again.</summary>
-        public static void Reset() => Loop.Reset();
     }
 }
 

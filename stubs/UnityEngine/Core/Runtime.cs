@@ -35,15 +35,6 @@ namespace UnityEngine
             s_Time += deltaTime;
             s_Unscaled += Step;
         }
-
-        internal static void Reset()
-        {
-            s_Time = s_Unscaled = 0;
-            s_Scale = 1f;
-            deltaTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
-            maximumDeltaTime = 1f / 3f;
-        }
     }
 
     public static class Application

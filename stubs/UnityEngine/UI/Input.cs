@@ -85,12 +85,6 @@ namespace UnityEngine
             HostInput.wheel = 0;
             Screen.ApplyPending();
         }
-
-        internal static void Clear()
-        {
-            held.Clear(); down.Clear(); up.Clear();
-            mouse = Vector3.zero; scroll = Vector2.zero;
-        }
     }
 
     /// <summary>The display: 1920×1080 unless the host asks for another size with SetResolution.</summary>
@@ -156,13 +150,5 @@ namespace UnityEngine.Headless
         public static void MoveMouse(Vector2 pixels) { pointer = pixels; }
         /// <summary>Positive turns the wheel up (away from the user), as Input.mouseScrollDelta.y reports it.</summary>
         public static void Scroll(float dy) { wheel += dy; }
-
-        /// <summary>Releases everything at once, for a fresh boot.</summary>
-        public static void Reset()
-        {
-            pending.Clear(); hostHeld.Clear();
-            pointer = Vector2.zero; wheel = 0;
-            Input.Clear();
-        }
     }
 }
