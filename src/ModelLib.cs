@@ -54,7 +54,9 @@ namespace WelraTo
                 // below the ship's, the carriage 51 above the booster grip and 10 below the
                 // ship's. s makes the ship a quarter of the tower (10 m of 40).
                 s = height * 0.25f / 69.2f;
-                float sx = -1.2f, tx = 2.2f, mount = height * 0.1f, rb = 0.9f;
+                // The arm pivots stand 4.2 from the stack's axis, so a ship swung 78° out sits
+                // clear of the tower's base, where the High Bay trailer can reach it.
+                float sx = -2.4f, tx = 3.0f, mount = height * 0.1f, rb = 0.9f;
                 var steel = StainlessSteel;
                 Kit.Box(root.transform, new Vector3(tx, height * 0.5f, 0), new Vector3(2.4f, height, 2.4f), Surf.HullDark);
                 Kit.Box(root.transform, new Vector3(sx, mount * 0.5f, 0), new Vector3(3f, mount, 3f), Surf.Concrete);
