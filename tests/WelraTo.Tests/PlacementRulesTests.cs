@@ -38,7 +38,7 @@ namespace WelraTo.Tests
             // A click over a panel is the panel's, even where the ghost would fit.
             Aim(Foot(36, 34, three));
             Game.Do("mouse 1700 740", "click");
-            Assert.Equal(1, S.buildings.Count);
+            Assert.Single(S.buildings);
             Assert.Equal(Placement.Mode.Build, GM.placement.mode);
 
             // Lift one side of a footprint by 5 m: more than the 2.4 m allowed.
