@@ -40,31 +40,39 @@ namespace WelraTo.Player
             if (a.Length == 0) return true;
             string arg = a.Length > 1 ? a[1].Trim() : "";
             var n = arg.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            float F(int i) => float.Parse(n[i], CultureInfo.InvariantCulture);
-            switch (a[0].ToLowerInvariant())
+            float F(int i) => i < n.Length ? float.Parse(n[i], CultureInfo.InvariantCulture) : throw new FormatException("a number is missing");
+            KeyCode K() => n.Length > 0 && Enum.TryParse(n[0], true, out KeyCode k) ? k : throw new FormatException("no key is named \"" + n.FirstOrDefault() + "\"");
+            // A mistyped line says what was wrong and the next one is read.
+            try
             {
-                case "wait": UnityEngine.Headless.Player.RunSeconds(F(0)); break;
-                case "frames": UnityEngine.Headless.Player.RunFrames((int)F(0)); break;
-                case "key": Key(Parse(n[0]), 0f); break;
-                case "hold": Key(Parse(n[0]), F(1)); break;
-                case "mouse": Move(new Vector2(F(0), F(1))); break;
-                case "aim":
-                    var s = Camera.main.WorldToScreenPoint(new Vector3(F(0), F(1), F(2)));
-                    Move(new Vector2(s.x, s.y));
-                    break;
-                case "click": Click(arg == "right" ? 1 : arg == "middle" ? 2 : 0); break;
-                case "drag": Drag(new Vector2(F(0), F(1))); break;
-                case "scroll": HostInput.Scroll(F(0)); Step(); break;
-                case "press": Press(arg); break;
-                case "screen": foreach (var l in Screen()) Console.WriteLine(l); break;
-                case "where": Console.WriteLine(Where(arg)); break;
-                case "quit": return false;
-                default: Console.WriteLine("unknown command: " + a[0]); break;
+                switch (a[0].ToLowerInvariant())
+                {
+                    case "wait": UnityEngine.Headless.Player.RunSeconds(F(0)); break;
+                    case "frames": UnityEngine.Headless.Player.RunFrames((int)F(0)); break;
+                    case "key": Key(K(), 0f); break;
+                    case "hold": Key(K(), F(1)); break;
+                    case "down": HostInput.SetKey(K(), true); Step(); break;
+                    case "up": HostInput.SetKey(K(), false); Step(); break;
+                    case "mouse": Move(new Vector2(F(0), F(1))); break;
+                    case "aim":
+                        var s = Camera.main.WorldToScreenPoint(new Vector3(F(0), F(1), F(2)));
+                        Move(new Vector2(s.x, s.y));
+                        break;
+                    case "click": Click(Button(arg)); break;
+                    case "drag": Drag(new Vector2(F(0), F(1)), Button(n.Length > 2 ? n[2] : "")); break;
+                    case "scroll": HostInput.Scroll(F(0)); Step(); break;
+                    case "press": Press(arg); break;
+                    case "screen": foreach (var l in Screen()) Console.WriteLine(l); break;
+                    case "where": Console.WriteLine(Where(arg)); break;
+                    case "quit": return false;
+                    default: Console.WriteLine("unknown command: " + a[0]); break;
+                }
             }
+            catch (FormatException e) { Console.WriteLine(a[0] + ": " + e.Message); }
             return !UnityEngine.Headless.Player.Quit;
         }
 
-        static KeyCode Parse(string k) => (KeyCode)Enum.Parse(typeof(KeyCode), k, true);
+        static int Button(string b) => b == "right" ? 1 : b == "middle" ? 2 : 0;
 
         static void Step() => UnityEngine.Headless.Player.RunFrames(1);
 
@@ -95,22 +103,26 @@ namespace WelraTo.Player
             Step();
         }
 
-        /// <summary>Holds the left button from the pointer to the target over a few frames.</summary>
-        public static void Drag(Vector2 to)
+        /// <summary>Holds a button (0 left, 1 right, 2 middle) from the pointer to the target over a few frames.</summary>
+        public static void Drag(Vector2 to, int button = 0)
         {
             var from = pointer;
-            HostInput.SetMouseButton(0, true);
+            HostInput.SetMouseButton(button, true);
             Step();
             for (int i = 1; i <= 10; i++) Move(Vector2.Lerp(from, to, i / 10f));
-            HostInput.SetMouseButton(0, false);
+            HostInput.SetMouseButton(button, false);
             Step();
         }
 
-        /// <summary>Points at the centre of the visible label that reads the text, then clicks there.</summary>
+        /// <summary>
+        /// Points at the centre of the visible label that reads the text, then clicks there. Of
+        /// labels that read the same, one on a control that takes the click comes first.
+        /// </summary>
         public static bool Press(string label)
         {
             var t = Visible().Where(v => string.Equals(Plain(v.text), label.Trim(), StringComparison.OrdinalIgnoreCase))
-                .OrderByDescending(v => v.canvas.rootCanvas.sortingOrder).FirstOrDefault();
+                .OrderByDescending(v => v.canvas.rootCanvas.sortingOrder)
+                .ThenByDescending(v => v.GetComponentInParent<IPointerClickHandler>() != null).FirstOrDefault();
             if (t == null) { Console.WriteLine("nothing reads \"" + label + "\""); return false; }
             Move(Centre(t.rectTransform));
             Click(0);

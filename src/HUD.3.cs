@@ -223,7 +223,7 @@ namespace WelraTo
             // The window starts at 85% scale and OutBack overshoots slightly before settling at
             // full size.
             win.localScale = Vector3.one * 0.85f;
-            Tween.Scale(win, Vector3.one, .35f, Ease.OutBack);
+            Tween.Scale(win, Vector3.one, .35f, Ease.OutBack, true);
         }
         void ClosePanel(RectTransform rt, CanvasGroup cg)
         {

@@ -283,6 +283,8 @@ namespace WelraTo
             if (gm.View != from.id) { gm.SwitchView(from.id, true); }
             // An independent copy, so ResetCargo below cannot reach the array handed to Launch.
             float[] payload = (float[])cargo.Clone();
+            // The launch sequence waits on game time, so a paused game resumes at 1x first.
+            if (gm.Speed == 0) gm.SetSpeed(1);
             gm.flights.Launch(from, planTo, payload, c, KitFor(from, planTo));
             if (risk > 0.1f) { Toast("Launching in bad weather. Godspeed.", RH.Gold); }
             ResetCargo();

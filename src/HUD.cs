@@ -164,7 +164,7 @@ namespace WelraTo
 
             // Flash, wipe and fade are created last so they cover everything, the tooltip
             // included.
-            flash = UI.Panel(root, "Flash", new Color(1, 1, 1, 0));
+            flash = UI.Panel(root, "Flash", new Color(1, 1, 1, 0), UI.Radius, false);
             UI.Fill((RectTransform)flash.transform, 0);
             wipe = UI.Panel(root, "Wipe", Color.black);
             UI.Place((RectTransform)wipe.transform, new Vector2(0, 0), new Vector2(1, 1),

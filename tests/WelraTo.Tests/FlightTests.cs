@@ -182,7 +182,10 @@ namespace WelraTo.Tests
             Assert.True(Game.Shows("+ LUNAR BASE KIT & 2 ASTRONAUTS (free)"));
             Assert.True(Game.Shows("Anomaly risk 0%"));
 
-            Game.Do("press LAUNCH STARSHIP");
+            // Pressed while paused, the launch resumes the game so its sequence runs.
+            Game.Do("key Space", "press LAUNCH STARSHIP");
+            Assert.Equal(1f, Time.timeScale);
+            GM.SetSpeed(3);
             Assert.True(GM.flights.launching);
             Assert.False(GM.mapOpen);
             Assert.Equal(300f, Stock(e, Res.Propellant), 1);

@@ -28,6 +28,11 @@ namespace WelraTo.Tests
             var dir = Path.Combine(Path.GetTempPath(), "welrato-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
             Commands.Boot();
+            // The splash shows first; a key skips its hold, so it gives way to the loading screen
+            // long before its 3.4 s.
+            Until(() => Shows("PRESENTS"), 10);
+            Do("key Return");
+            Until(() => !Shows("PRESENTS") && LoadingScreen.Visible, 1);
             Until(() => !LoadingScreen.Visible && Shows("NEW CAMPAIGN"), 120);
         }
 

@@ -63,7 +63,7 @@ namespace WelraTo.Tests
         public void CardsOfMissingRequirementsAndBuiltUniquesDoNotStartPlacing()
         {
             Start();
-            Tab("INDUSTRY");
+            Game.Do("press INDUSTRY", "frames 2");
             Assert.True(Game.Shows("REQUIRES | ORE QUARRY"));
             Game.Do("press STEEL MILL");
             Assert.Equal(Placement.Mode.None, GM.placement.mode);
@@ -77,7 +77,7 @@ namespace WelraTo.Tests
             Game.Do("click right");
 
             Put("highbay", 24, 36, false);
-            Tab("LAUNCH");
+            Game.Do("press LAUNCH", "frames 2");
             Assert.True(Game.Shows("BUILT"));
             Game.Do("press STARSHIP HIGH BAY");
             Assert.Equal(Placement.Mode.None, GM.placement.mode);
@@ -94,7 +94,7 @@ namespace WelraTo.Tests
             Game.Do("key Alpha2");
             Game.Until(() => GM.View == SiteId.Moon && !GM.inCinematic, 3);
             Game.Do("wait 1");
-            Tab("POWER");
+            Game.Do("press POWER", "frames 2");
             Game.Do("press " + Defs.All["moon_solar"].name.ToUpper());
             Assert.Equal(Placement.Mode.Build, GM.placement.mode);
             Refused(Foot(36, 34, new Vector2Int(2, 2)), "Not enough steel on " + RH.SiteName(SiteId.Moon));

@@ -56,14 +56,6 @@ namespace WelraTo.Tests
             return new Vector2(Mathf.Lerp(c[0].x, c[2].x, u), Mathf.Lerp(c[0].y, c[2].y, v));
         }
 
-        /// <summary>Clicks a category tab: "POWER" also heads the power meter, so the tab is the one on a button.</summary>
-        internal static void Tab(string name)
-        {
-            var tab = Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Single(t => t.text == name && t.GetComponentInParent<JuicyButton>() != null);
-            Mouse(Corner(tab.rectTransform, 0.5f, 0.5f));
-            Game.Do("click", "frames 2");
-        }
-
         static void Mouse(Vector2 p) => Game.Do($"mouse {F(p.x)} {F(p.y)}");
 
         static void ToMenu()
@@ -346,18 +338,18 @@ namespace WelraTo.Tests
             Assert.Equal(dist, Vector3.Distance(cam.position, rig.Focus), 1f);
 
             f0 = rig.Focus;
-            HostInput.SetMouseButton(1, true);
-            Game.Do("mouse 960 540", "mouse 760 440", "mouse 560 340");
-            HostInput.SetMouseButton(1, false);
-            Game.Do("wait 1");
+            Game.Do("mouse 960 540", "drag 560 340 right", "wait 1");
             Assert.True(Vector3.Distance(f0, rig.Focus) > 10);
 
             float pitch = cam.eulerAngles.x;
-            HostInput.SetMouseButton(2, true);
-            Game.Do("mouse 960 540", "mouse 960 640", "mouse 960 740");
-            HostInput.SetMouseButton(2, false);
-            Game.Do("wait 1");
+            Game.Do("mouse 960 540", "drag 960 740 middle", "wait 1");
             Assert.True(Mathf.Abs(pitch - cam.eulerAngles.x) > 10);
+            // Alt turns a right-drag into a turn as well.
+            f0 = rig.Focus;
+            yaw = cam.eulerAngles.y;
+            Game.Do("down LeftAlt", "mouse 960 540", "drag 1160 540 right", "up LeftAlt", "wait 1");
+            Assert.True(Mathf.Abs(Mathf.DeltaAngle(yaw, cam.eulerAngles.y)) > 20);
+            Assert.Equal(0f, Vector3.Distance(f0, rig.Focus), 1f);
 
             // The focus never leaves the bound around the site.
             Game.Do("hold S 4", "wait 1");
@@ -416,7 +408,8 @@ namespace WelraTo.Tests
             Game.Do("press BASE", "frames 2");
             Assert.True(OnScreen("OPTIMUS FACTORY"));
             Assert.False(OnScreen("ORBITAL LAUNCH TOWER"));
-            Tab("POWER");
+            // "POWER" also heads the power meter; the press goes to the tab.
+            Game.Do("press POWER", "frames 2");
             Assert.True(OnScreen("GAS TURBINE"));
         }
 
@@ -436,14 +429,11 @@ namespace WelraTo.Tests
             Assert.InRange(GM.credits, cr - 150, cr - 140);
             Assert.Equal(Placement.Mode.None, GM.placement.mode);
 
-            HostInput.SetKey(KeyCode.LeftShift, true);
-            Game.Do("press MEGAPACK");
+            Game.Do("down LeftShift", "press MEGAPACK");
             Aim(Foot(28, 36, new Vector2Int(2, 2)));
             Game.Do("click");
             Aim(Foot(25, 36, new Vector2Int(2, 2)));
-            Game.Do("click");
-            HostInput.SetKey(KeyCode.LeftShift, false);
-            Game.Do("frames 1");
+            Game.Do("click", "up LeftShift");
             Assert.Equal(2, S.CountAny("megapack"));
             Assert.Equal(Placement.Mode.Build, GM.placement.mode);
             Game.Do("click right");
@@ -452,12 +442,9 @@ namespace WelraTo.Tests
 
             // Shift stops once the next copy is unaffordable.
             GM.credits = 300;
-            HostInput.SetKey(KeyCode.LeftShift, true);
-            Game.Do("press MEGAPACK");
+            Game.Do("down LeftShift", "press MEGAPACK");
             Aim(Foot(25, 39, new Vector2Int(2, 2)));
-            Game.Do("click");
-            HostInput.SetKey(KeyCode.LeftShift, false);
-            Game.Do("frames 1");
+            Game.Do("click", "up LeftShift");
             Assert.Equal(3, S.CountAny("megapack"));
             Assert.Equal(Placement.Mode.None, GM.placement.mode);
         }
@@ -592,6 +579,8 @@ namespace WelraTo.Tests
             var sliders = Object.FindObjectsByType<Slider>(FindObjectsSortMode.None).Where(s => s.isActiveAndEnabled)
                 .OrderByDescending(s => Corner((RectTransform)s.transform, 0.5f, 0.5f).y).ToArray();
             Assert.Equal(3, sliders.Length);
+            // The window grows to full size though the pause menu stops game time.
+            Assert.Equal(1f, sliders[0].transform.parent.localScale.x, 3);
             Mouse(Corner((RectTransform)sliders[0].transform, 0.25f, 0.5f));
             Game.Do("click");
             Assert.Equal(0.25f, Audio.I.Master, 0.02f);
@@ -683,8 +672,11 @@ namespace WelraTo.Tests
             Game.Do("mouse 1762 627");
             Assert.True(Game.Shows("Drag to lay concrete pads"));
             Assert.False(Game.Shows("Clean daytime power"));
+            Game.Do("mouse 1762 750");
+            Assert.True(Game.Shows("POWER GRID | Generating 10   Using 0 | Battery 0 / 0 | Efficiency 100%"));
             Game.Do("mouse 960 540");
             Assert.False(Game.Shows("Drag to lay concrete pads"));
+            Assert.False(Game.Shows("POWER GRID"));
         }
 
         [Fact]

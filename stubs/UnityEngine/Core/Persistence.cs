@@ -42,8 +42,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Forgets the loaded values so the next read goes back to the file.</summary>
-
         static void Write()
         {
             var root = new JsonObject();

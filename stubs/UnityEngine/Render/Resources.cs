@@ -1,5 +1,8 @@
-// Stands in for the Unity engine: Resources. No assets ship, so loads find nothing; only the built-in font and sphere exist.
+// Stands in for the Unity engine: Resources. Only PNG textures ship, copied beside the game; only the built-in font and sphere exist.
+using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.IO;
 
 namespace UnityEngine
 {
@@ -7,9 +10,23 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> builtin = new Dictionary<string, Object>();
 
-        /// <summary>Nothing under Resources/: the game falls back to its procedural assets.</summary>
+        /// <summary>Nothing else under Resources/: the game falls back to its procedural assets.</summary>
         public static Object Load(string path) => null;
-        public static T Load<T>(string path) where T : Object => null;
+
+        /// <summary>
+        /// A texture is found as Resources/path.png beside the game and takes the image's size;
+        /// its pixels are not read, since nothing is drawn.
+        /// </summary>
+        public static T Load<T>(string path) where T : Object
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".png");
+            if (typeof(T) != typeof(Texture2D) || !File.Exists(file)) return null;
+            // The PNG header's IHDR chunk holds width and height, big-endian, at bytes 16 and 20.
+            var head = new byte[24];
+            using (var f = File.OpenRead(file)) f.ReadExactly(head);
+            return new Texture2D(BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20)))
+                { name = Path.GetFileName(path) } as T;
+        }
 
         /// <summary>An empty array, never null: callers take its Length and iterate it.</summary>
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];

@@ -205,7 +205,7 @@ namespace UnityEngine.EventSystems
                 var prt = rt.parent as RectTransform;
                 if (prt != null && !cv.DrivesRect) { prt.SyncChain(); parentSize = prt.Size(); parentPivot = prt.PivotValue; }
                 var start = cv.DrivesRect || rt.parent == null ? UIAffine.identity : UIAffine.World(rt.parent);
-                Walk(rt, start, parentSize, parentPivot, screen, cv.sortingOrder, 1f, false, ref depth);
+                Walk(rt, start, parentSize, parentPivot, screen, cv.sortingOrder, false, ref depth);
             }
             if (hits.Count == 0) return null;
             var best = hits[0];
@@ -216,28 +216,29 @@ namespace UnityEngine.EventSystems
 
         /// <summary>
         /// Pre-order walk of active objects (later siblings draw on top). Carries CanvasGroup
-        /// alpha and blocking; a RectMask2D that excludes the point ends its subtree. Subtrees
-        /// that cannot be hit (blocked, alpha 0) are skipped; ignoreParentGroups below them is not
-        /// looked for. Positions there are kept current by the RectTransform setters.
+        /// blocking; alpha, of a graphic or a group, does not keep the pointer out, as in Unity.
+        /// A RectMask2D that excludes the point ends its subtree. Blocked subtrees are skipped;
+        /// ignoreParentGroups below them is not looked for. Positions there are kept current by
+        /// the RectTransform setters.
         /// </summary>
         static void Walk(Transform t, UIAffine parentMap, Vector2 ps, Vector2 pp, Vector2 screen, int order,
-            float alpha, bool blocked, ref int depth)
+            bool blocked, ref int depth)
         {
             if (!t.gameObject.activeSelf) return;
             var g = t.GetComponent<CanvasGroup>();
             if (g != null && g.enabled)
             {
-                if (g.ignoreParentGroups) { alpha = g.alpha; blocked = !g.blocksRaycasts; }
-                else { alpha *= g.alpha; blocked |= !g.blocksRaycasts; }
+                if (g.ignoreParentGroups) blocked = !g.blocksRaycasts;
+                else blocked |= !g.blocksRaycasts;
             }
-            if (blocked || alpha <= 0) return;
+            if (blocked) return;
             var rt = t as RectTransform;
             var gr = t.GetComponent<Graphic>();
             bool candidate = false;
             if (gr != null && gr.enabled)
             {
                 gr.depth = depth++;
-                candidate = rt != null && gr.raycastTarget && alpha * gr.color.a > 0;
+                candidate = rt != null && gr.raycastTarget;
             }
             int n = t.childCount;
             if (!candidate && n == 0) return;
@@ -258,7 +259,7 @@ namespace UnityEngine.EventSystems
             if (candidate && (insideKnown ? inside : Contains(map, size, pivot, screen)))
                 hits.Add(new Hit { g = gr, order = order, depth = gr.depth });
             for (int i = 0; i < n; i++)
-                Walk(t.GetChild(i), map, size, pivot, screen, order, alpha, blocked, ref depth);
+                Walk(t.GetChild(i), map, size, pivot, screen, order, blocked, ref depth);
         }
 
         static bool Contains(UIAffine map, Vector2 size, Vector2 pivot, Vector2 screen)
