@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Headless;
 using UnityEngine.UI;
 using WelraTo.Player;
 using Xunit;

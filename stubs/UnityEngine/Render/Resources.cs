@@ -24,8 +24,7 @@ namespace UnityEngine
             // The PNG header's IHDR chunk holds width and height, big-endian, at bytes 16 and 20.
             var head = new byte[24];
             using (var f = File.OpenRead(file)) f.ReadExactly(head);
-            return new Texture2D(BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20)))
-                { name = Path.GetFileName(path) } as T;
+            return new Texture2D(BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20))) as T;
         }
 
         /// <summary>An empty array, never null: callers take its Length and iterate it.</summary>
