@@ -414,7 +414,7 @@ namespace WelraTo
                     // Glowing hot zone behind the furnace window (night)
                     var hot = new GameObject("furnace").AddComponent<Light>();
                     // Placed 1.2 behind the furnace face, inside the building.
-                    hot.transform.SetParent(t, false); hot.transform.localPosition = new Vector3(-W * 0.06f, 1.5f, -L * 0.31f - 1.2f);
+                    hot.transform.SetParent(t, false); hot.transform.localPosition = new Vector3(-W * 0.06f, 1.5f, -L * 0.31f + 1.2f);
                     // Starts at zero intensity with no shadows; the NightLight added next is given
                     // the site.
                     hot.type = LightType.Point; hot.color = new Color(1, 0.5f, 0.15f); hot.range = 8f; hot.intensity = 0; hot.shadows = LightShadows.None;

@@ -21,6 +21,9 @@ namespace WelraTo
         Vector3 focus, focusTarget, boundsCentre;
 
         public float trauma;
+        /// The shake added last frame, taken off again so a cinematic eases from the shot, not
+        /// from the shaken pose.
+        Vector3 shakeLastPos, shakeLastRot;
 
         Vector3 lastMouse; bool dragging;
         public bool inputEnabled = true;
@@ -168,9 +171,12 @@ namespace WelraTo
                 float dtL = dt <= 0 ? 1f : 1f - Mathf.Exp(-dt * cineLerp);
                 Vector3 goal = cineTarget != null ? cineTarget.position + cineOffset : cinePos;
                 Vector3 look = cineTarget != null ? cineTarget.position + Vector3.up * 6f : cineLook;
-                cam.transform.position = Vector3.Lerp(cam.transform.position, goal, dtL) + shakePos;
-                Quaternion want = Quaternion.LookRotation(look - cam.transform.position);
-                cam.transform.rotation = Quaternion.Slerp(cam.transform.rotation, want, dtL) * Quaternion.Euler(shakeRot);
+                Vector3 pos = Vector3.Lerp(cam.transform.position - shakeLastPos, goal, dtL);
+                Quaternion rot0 = cam.transform.rotation * Quaternion.Inverse(Quaternion.Euler(shakeLastRot));
+                cam.transform.position = pos + shakePos;
+                Quaternion want = Quaternion.LookRotation(look - pos);
+                cam.transform.rotation = Quaternion.Slerp(rot0, want, dtL) * Quaternion.Euler(shakeRot);
+                shakeLastPos = shakePos; shakeLastRot = shakeRot;
                 return;
             }
 
@@ -188,6 +194,7 @@ namespace WelraTo
             Quaternion rot = Quaternion.Euler(Mathf.Lerp(pitch, pitch + 8f, Mathf.InverseLerp(minDist, maxDist, dist)), yaw, 0);
             cam.transform.position = focus - rot * Vector3.forward * dist + shakePos;
             cam.transform.rotation = rot * Quaternion.Euler(shakeRot);
+            shakeLastPos = shakePos; shakeLastRot = shakeRot;
         }
     }
 }

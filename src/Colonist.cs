@@ -119,7 +119,7 @@ public class Colonist : MonoBehaviour {
             string n = Need;
             if (n != "Content")
                 Juice.FloatText(transform.position + Vector3.up * 2.6f,
-                    n == "In distress!" ? "Can't breathe!" : n + "!",
+                    n == "In distress!" ? (lack.o2 ? "Can't breathe!" : n) : n + "!",
                     n == "In distress!" ? RH.Red : RH.Gold, 0.7f);
         }
 
@@ -165,6 +165,7 @@ public class Colonist : MonoBehaviour {
         else if (rest < 40 || (site.IsNight && rest < 70)) { t = Nearest(b => b.def.housing > 0); activity = "Sleeping"; }
         else if (fun < 40) { t = Nearest(b => b.def.morale > 0); activity = "Relaxing"; if (t == null) activity = "Stargazing"; }
         else if (UnityEngine.Random.value < 0.7f) { t = RandomWork(); activity = t != null ? "Working at " + t.def.name : "Exploring"; }
+        else activity = "Taking a walk";
 
         if (t != null) {
             target = t;

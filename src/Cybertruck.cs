@@ -270,8 +270,8 @@ namespace WelraTo
                     // 0.
                     if (path.NoRoute) { noRouteT += dt; tgt = transform.position + transform.forward; }
                     else noRouteT = 0;
-                    // No route for a while: give up this leg and head the other way.
-                    if (noRouteT > 3f) { noRouteT = 0; path.Clear(); wait = 0.5f; toHQ = !toHQ; }
+                    // No route for a while: give up this leg; the wait handler heads the other way.
+                    if (noRouteT > 3f) { noRouteT = 0; path.Clear(); wait = 0.5f; }
                     var loc = transform.InverseTransformDirection(RH.Flat(tgt - transform.position));
                     float ang = Mathf.Atan2(loc.x, loc.z); // signed steer toward carrot
 
@@ -345,8 +345,8 @@ namespace WelraTo
                 // reversing cancels the reverse.
                 if (stuck > 0.8f) { stuck = 0; path.Clear(); if (ds > 0) { reverseT = 1.8f; revStart = Time.time; } else reverseT = 0; }
                 // Jam decays only at half rate and only above speed 2, so creeping doesn't clear
-                // it. Past 9 s the leg is dropped and the direction flips.
-                if (jam > 9f) { jam = 0; reverseT = 0; path.Clear(); wait = 0.6f; toHQ = !toHQ; }
+                // it. Past 9 s the leg is dropped and the wait handler heads the other way.
+                if (jam > 9f) { jam = 0; reverseT = 0; path.Clear(); wait = 0.6f; }
             }
             else { stuck = Mathf.Max(0, stuck - dt); if (Mathf.Abs(speed) > 2) jam = Mathf.Max(0, jam - dt * 0.5f); }
 

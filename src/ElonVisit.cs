@@ -287,7 +287,7 @@ namespace WelraTo
                 case St.Tour:
                     pos.y = gy; rpm = Mathf.MoveTowards(rpm, .35f, dt / 4f);
                     tourT += dt;
-                    if (elon == null) { st = St.Spool; t = 0; break; }                          // the figure is gone
+                    if (elon == null) { Boosting = false; Announce(false); st = St.Spool; t = 0; break; } // the figure is gone
                     // Past 90 s, GoHome is called every frame until the figure reports Done.
                     if (tourT > 90f) elon.GoHome();                                            // time-box it
                     if (elon.Done)

@@ -286,9 +286,9 @@ namespace WelraTo
             }
 
             float t = 0, vel = 0;
-            // Failure strikes between 3.5 and 5 s into the ascent. A value of 999 lies beyond any
-            // ascent duration.
-            float failAt = fail ? Random.Range(3.5f, 5f) : 999f;
+            // Failure strikes between 3.5 and 5 s into a watched 9 s ascent, and at the same share
+            // of an unwatched 1 s one. A value of 999 lies beyond any ascent duration.
+            float failAt = fail ? Random.Range(3.5f, 5f) / (watch ? 1f : 9f) : 999f;
             float dur = watch ? 9f : 1f;
             bool exploded = false;
             bool staged = false;
@@ -607,7 +607,8 @@ namespace WelraTo
                     {
                         ship.rotation = Quaternion.Slerp(ship.rotation, Quaternion.identity, dt * 5f);
                         { var em1 = flame.emission; em1.enabled = true; }
-                        if (u < 0.50f)
+                        // Only the frame that crosses 45% starts the landing sound.
+                        if (u - dt / 5.5f <= 0.45f)
                         {
                             Audio.Play(Sfx.Landing, 0.9f, 1f);
                             Audio.I?.SetRumble(0.6f);

@@ -391,7 +391,7 @@ namespace WelraTo
                     float blotch = UnityEngine.Mathf.Clamp01((N(u * 5f + 11f, v * 5f + 7f) - 0.62f) * 4f);
                     // Subtracting 0.12 clears the faintest values instead of leaving a haze.
                     float a = UnityEngine.Mathf.Clamp01((rim * 0.95f + interior) * (0.35f + noise) + blotch * 0.5f - 0.12f);
-                    a *= UnityEngine.Mathf.SmoothStep(1f, 0.9f, r);      // nothing out to the plate's lip
+                    a *= UnityEngine.Mathf.SmoothStep(1f, 0f, UnityEngine.Mathf.InverseLerp(0.9f, 1f, r));      // nothing out to the plate's lip
                     px[y * 256 + x] = new Color(1, 1, 1, a);
                 }
             t.SetPixels(px); t.Apply(true, true);
@@ -417,7 +417,7 @@ namespace WelraTo
                 {
                     float u = (x + 0.5f) / 128f, h = (y + 0.5f) / 256f;
                     float noise = N(u * 10f, h * 5f) * 0.6f + N(u * 37f + 3f, h * 19f) * 0.4f;
-                    float spl = (1f - UnityEngine.Mathf.SmoothStep(0f, splash, h)) * (0.45f + 0.75f * noise);
+                    float spl = (1f - UnityEngine.Mathf.SmoothStep(0f, 1f, h / splash)) * (0.45f + 0.75f * noise);
                     // Sampled at a fixed y, so each column either has a streak all along it or
                     // none; noise below 0.42 gives none.
                     float on = UnityEngine.Mathf.Clamp01((N(u * 21f, 3.3f) - 0.42f) * 3f);
@@ -426,10 +426,10 @@ namespace WelraTo
                     // h = 0.75 gives 0.5.
                     float hang = UnityEngine.Mathf.Clamp01((h - (1f - len)) / len);
                     float streak = streaks * on * UnityEngine.Mathf.Pow(hang, 1.6f) * (0.55f + 0.45f * N(u * 60f, h * 8f));
-                    float lip = streaks * UnityEngine.Mathf.SmoothStep(0.95f, 1f, h) * 0.35f;
+                    float lip = streaks * UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(0.95f, 1f, h)) * 0.35f;
                     // Max rather than sum, so splash and streak don't double where they overlap.
                     float a = UnityEngine.Mathf.Clamp01(UnityEngine.Mathf.Max(spl, streak) + lip);
-                    a *= UnityEngine.Mathf.SmoothStep(0f, 0.04f, u) * UnityEngine.Mathf.SmoothStep(1f, 0.96f, u);   // edge-safe
+                    a *= UnityEngine.Mathf.SmoothStep(0f, 1f, u / 0.04f) * UnityEngine.Mathf.SmoothStep(0f, 1f, (1f - u) / 0.04f);   // edge-safe
                     px[y * 128 + x] = new Color(1, 1, 1, a);
                 }
             t.SetPixels(px); t.Apply(true, true);
@@ -514,9 +514,11 @@ namespace WelraTo
             var holder = new GameObject("Weathering").transform;
             holder.SetParent(root, false);
             // The plate projects down from 1.5 above the roof, 0.8 past the base. The 0..55° fade
-            // keeps it off walls, and seed & 3 picks one of four quarter turns.
+            // keeps it off walls, and seed & 3 picks one of four quarter turns. An odd turn swaps
+            // the plate's width and length, so it still matches the footprint.
+            bool turned = (seed & 1) == 1;
             Decal(holder, "grime_top", groundMat, new Vector3(0f, H + 1.5f, 0f), Quaternion.Euler(90f, (seed & 3) * 90f, 0f),
-                new Vector3(W * 1.25f, L * 1.25f, H + 2.3f), 0f, 55f);
+                new Vector3((turned ? L : W) * 1.25f, (turned ? W : L) * 1.25f, H + 2.3f), 0f, 55f);
 
             // Wall planes overhang the building by 0.3 each side and sit 0.8 out. The projection
             // depth of half the span plus 0.8 ends exactly at the centre line.

@@ -10,6 +10,7 @@ namespace WelraTo
         static GameObject root;
         static WaterSurface gulf, lagoon;
         static WaterRendering rendering;
+        static VolumeProfile profile;
 
         public static bool Supported =>
             GraphicsSettings.currentRenderPipeline is HDRenderPipelineAsset asset &&
@@ -21,6 +22,9 @@ namespace WelraTo
             // Destroy takes effect at the end of the frame, so the old root briefly coexists with
             // the new one. The statics are overwritten below.
             if (root != null) Object.Destroy(root);
+            // The runtime profile and its WaterRendering are not part of the root, so the previous
+            // build's pair is released here, even when its site has already been destroyed.
+            if (profile != null) { Object.Destroy(rendering); Object.Destroy(profile); }
             root = new GameObject("~HDWater");
             root.transform.SetParent(s.transform, false);
 
@@ -30,7 +34,7 @@ namespace WelraTo
             vol.isGlobal = true;
             // Where volumes override the same settings, the higher priority wins.
             vol.priority = 11;
-            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            profile = ScriptableObject.CreateInstance<VolumeProfile>();
             vol.sharedProfile = profile;
             // Added with every parameter overridden, so this profile's defaults replace
             // lower-priority volumes.

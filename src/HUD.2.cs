@@ -239,7 +239,8 @@ namespace WelraTo
                 // Affordability only tints the cost; the card stays clickable when funds are
                 // short.
                 cl.color = afford ? RH.W(0.6f) : RH.Red;
-                if (th) th.color = have && alone ? Color.white : new Color(1, 1, 1, 0.2f);
+                // A card still waiting for its thumbnail keeps the dim placeholder.
+                if (th && th.sprite) th.color = have && alone ? Color.white : new Color(1, 1, 1, 0.2f);
                 // A missing requirement is shown in preference to BUILT.
                 ln.text = !have ? "REQUIRES\n" + Defs.All[def.requires].name.ToUpper() : (!alone ? "BUILT" : "");
                 // Only the objective's building pulses, and only while it can be placed.

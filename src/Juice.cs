@@ -49,8 +49,8 @@ namespace WelraTo
             Tween.Delay(dur, new Action(() =>
             {
                 // Max keeps any faster scale set during the stop, rather than dropping back to the
-                // older value.
-                Time.timeScale = Mathf.Max(prev, Time.timeScale);
+                // older value. A game paused during the stop stays paused.
+                if (GameManager.I.Speed > 0) Time.timeScale = Mathf.Max(prev, Time.timeScale);
                 // Re-applies the game's speed setting, unless it is 0.
                 if (GameManager.I.Speed > 0)
                     GameManager.I.SetSpeed(GameManager.I.Speed);

@@ -282,9 +282,10 @@ namespace WelraTo
             if (HDRender.IsHD(m)) { HDRender.SetTransparent(m, additive); return; }
             m.SetFloat("_Surface", 1f);
             // Additive sets _Blend to 2 and the destination factor to One, so the result is
-            // src*alpha + dst. Otherwise dst is scaled by 1 - alpha.
+            // src*alpha + dst; its shader premultiplies alpha, so the source factor is One.
+            // Otherwise dst is scaled by 1 - alpha.
             m.SetFloat("_Blend", additive ? 2f : 0f);
-            m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            m.SetFloat("_SrcBlend", (float)(additive ? UnityEngine.Rendering.BlendMode.One : UnityEngine.Rendering.BlendMode.SrcAlpha));
             m.SetFloat("_DstBlend", additive ? 1f : (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             // With depth writes off, surfaces behind the transparent one still draw. Queue 3000
             // below is the Transparent queue.
@@ -341,6 +342,7 @@ namespace WelraTo
                 {
                     mh.SetColor("_UnlitColor", c);
                     if (tex != null) mh.SetTexture("_UnlitColorMap", tex);
+                    if (transparent) MakeTransparent(mh, additive);
                     HDRender.Validate(mh);
                     return mh;
                 }
@@ -349,7 +351,7 @@ namespace WelraTo
                              "Universal Render Pipeline/Unlit", "Unlit/Color");
             m.SetColor("_BaseColor", c); m.SetColor("_Color", c);
             if (tex != null) { m.SetTexture("_BaseMap", tex); m.SetTexture("_MainTex", tex); }
-            if (transparent) MakeTransparent(m, false);
+            if (transparent) MakeTransparent(m, additive);
             return m;
         }
 
@@ -719,7 +721,7 @@ namespace WelraTo
                     // Dividing by about √2 puts the corners near 1. Alpha stays 0 until 0.45 and
                     // reaches full at the corners.
                     float d = Mathf.Sqrt(dx * dx + dy * dy) / 1.414f;
-                    px[y * S + x] = new Color(1, 1, 1, Mathf.SmoothStep(0.45f, 1f, d));
+                    px[y * S + x] = new Color(1, 1, 1, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.45f, 1f, d)));
                 }
             t.SetPixels(px); t.Apply();
             s = Sprite.Create(t, new Rect(0, 0, S, S), new Vector2(0.5f, 0.5f));

@@ -322,7 +322,8 @@ namespace WelraTo
         {
             // Right-click finishes pad mode only while no drag is in progress.
             if (Input.GetKeyDown(KeyCode.Escape) || (Input.GetMouseButtonDown(1) && !padDrag)) { Cancel(); return; }
-            if (!Raycast(out var hit)) return;
+            // A release off the ground still ends the drag, without charging anything.
+            if (!Raycast(out var hit)) { if (Input.GetMouseButtonUp(0)) padDrag = false; return; }
             var cell = Grid.ToCell(hit - S.Origin);
             if (Input.GetMouseButtonDown(0) && !OverUI) { padDrag = true; padStart = cell; }
             padEnd = padDrag ? cell : cell;

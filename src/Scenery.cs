@@ -370,10 +370,10 @@ namespace WelraTo
             return grassTex;
         }
 
-        // Low wispy cloud deck: a huge textured quad that drifts (CloudScroll).
+        // Low wispy cloud deck: a huge textured plane that drifts (CloudScroll).
         public static void Clouds(Transform parent, Vector3 origin, Color tint, float opacity, float height)
         {
-            var go = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            var go = GameObject.CreatePrimitive(PrimitiveType.Plane);
             Object.Destroy(go.GetComponent<Collider>());
             go.name = "Clouds";
             go.transform.SetParent(parent, false);
@@ -563,7 +563,7 @@ namespace WelraTo
             var ocean = o.AddComponent<Ocean>();
             ocean.Build(s);
 
-            var far = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            var far = GameObject.CreatePrimitive(PrimitiveType.Plane);
             Object.Destroy(far.GetComponent<Collider>());
             far.name = "OceanFar";
             far.transform.SetParent(parent, false);
@@ -581,7 +581,7 @@ namespace WelraTo
 
             foreach (var zoff in new[] { -1f, 1f })
             {
-                var side = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                var side = GameObject.CreatePrimitive(PrimitiveType.Plane);
                 Object.Destroy(side.GetComponent<Collider>());
                 side.name = "OceanSide";
                 side.transform.SetParent(parent, false);

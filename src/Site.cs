@@ -503,6 +503,8 @@ namespace WelraTo
             var mesh = new Mesh { name = "pads", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.SetVertices(verts); mesh.SetUVs(0, uvs); mesh.SetTriangles(tris, 0);
             mesh.RecalculateNormals(); mesh.RecalculateBounds();
+            // The previous rebuild's mesh is released, or each rebuild would leak one.
+            if (padMesh.sharedMesh != null) Destroy(padMesh.sharedMesh);
             padMesh.sharedMesh = mesh;
         }
 

@@ -51,12 +51,15 @@ namespace WelraTo
             }
             foreach (var d in defs)
             {
-                if (d.hidden || cache.ContainsKey(d.id)) continue;
+                if (d.hidden) continue;
+                // A def that another call cached while this one waited is reported here.
+                if (cache.TryGetValue(d.id, out var done)) { onEach?.Invoke(d.id, done); continue; }
                 var holder = new GameObject("ThumbSubject");
                 holder.transform.position = Stage;
                 BuildingVisuals.Build(d, holder.transform, site);
-                // strip all the junk so only the model is framed
-                foreach (var ps in holder.GetComponentsInChildren<ParticleSystem>()) Object.Destroy(ps.gameObject);
+                // strip all the junk so only the model is framed; particles go at once, or their
+                // renderers would still count in the bounds below
+                foreach (var ps in holder.GetComponentsInChildren<ParticleSystem>()) if (ps) Object.DestroyImmediate(ps.gameObject);
                 foreach (var h in holder.GetComponentsInChildren<HeatRing>()) Object.Destroy(h);
                 foreach (var sm in holder.GetComponentsInChildren<SmokeStack>()) Object.Destroy(sm);
                 foreach (var n in holder.GetComponentsInChildren<NightLight>()) Object.Destroy(n);

@@ -96,8 +96,10 @@ namespace WelraTo
         /// <summary>Adds letter tracking (em-fractions).</summary>
         public static Text Track(Text t, float em)
         {
-            // Reuses an existing Tracking, so a second call only changes em.
-            var tr = t.GetComponent<Tracking>() ?? t.gameObject.AddComponent<Tracking>();
+            // Reuses an existing Tracking, so a second call only changes em. The == test, unlike
+            // ??, also takes the editor's placeholder for a missing component as none.
+            var tr = t.GetComponent<Tracking>();
+            if (tr == null) tr = t.gameObject.AddComponent<Tracking>();
             tr.em = em;
             return t;
         }
@@ -111,7 +113,7 @@ namespace WelraTo
 
         public static Image Bar(Transform parent, Color bg, Color fill, out Image fillImg, int radius = 0)
         {
-            var track = Panel(parent, "Bar", bg, 0, false);
+            var track = Panel(parent, "Bar", bg, radius, false);
             fillImg = Panel(track.transform, "Fill", fill, 0, false);
             Fill(fillImg.rectTransform);
             // Horizontal fill from the left; callers drive it through fillAmount from 0 to 1.

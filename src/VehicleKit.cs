@@ -44,7 +44,8 @@ namespace WelraTo
                 for (int j = 0; j < rings; j++) for (int i = 0; i < seg; i++)
                 {
                     int a = baseI + j * (seg + 1) + i, b = a + seg + 1;
-                    if (side == 0) t.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
+                    // Unity's front face winds clockwise seen from its normal's side.
+                    if (side == 1) t.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
                     else t.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                 }
             }

@@ -14,6 +14,8 @@ namespace WelraTo
         /// </summary>
         readonly Dictionary<Material, Orig> orig = new Dictionary<Material, Orig>();
         float applied;
+        /// <summary>The site that applied belongs to; another site in view is always applied once.</summary>
+        Site appliedSite;
         float timer;
 
         void Update()
@@ -29,7 +31,7 @@ namespace WelraTo
             float w = atmo ? atmo.Wet : 0f;
             // Changes under 0.01 are ignored. The w == 0 clause still snaps the site fully dry
             // when the last step was smaller than that.
-            if (Mathf.Abs(w - applied) > 0.01f || (w == 0f && applied != 0f)) { Apply(w, s); applied = w; }
+            if (s != appliedSite || Mathf.Abs(w - applied) > 0.01f || (w == 0f && applied != 0f)) { Apply(w, s); applied = w; appliedSite = s; }
             UpdatePuddles(s, w);
         }
 

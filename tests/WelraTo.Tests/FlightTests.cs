@@ -185,13 +185,29 @@ namespace WelraTo.Tests
             // Pressed while paused, the launch resumes the game so its sequence runs.
             Game.Do("key Space", "press LAUNCH STARSHIP");
             Assert.Equal(1f, Time.timeScale);
-            GM.SetSpeed(3);
             Assert.True(GM.flights.launching);
             Assert.False(GM.mapOpen);
             Assert.Equal(300f, Stock(e, Res.Propellant), 1);
             Assert.Equal(275f, Stock(e, Res.Steel), 1);
             Assert.Equal(0, e.shipsReady);
             Game.Until(() => Game.Shows("PROPELLANT LOAD"), 2);
+            // The launch's risk was taken on the press; calm weather keeps lightning from shaking
+            // the shot. It has settled by liftoff, and once a hit's shake is spent the camera is
+            // back on the shot, not left where the shake took it.
+            e.weather.state = SiteWeather.State.Calm;
+            var cam = Camera.main.transform;
+            Vector3 shot = cam.position, look = cam.forward;
+            Game.Until(() =>
+            {
+                if (Game.Shows("LIFTOFF")) return true;
+                if (GM.rig.trauma == 0) { shot = cam.position; look = cam.forward; }
+                return false;
+            }, 10);
+            Juice.Shake(0.6f);
+            Game.Until(() => GM.rig.trauma == 0, 2);
+            Assert.InRange((cam.position - shot).magnitude, 0f, 0.002f);
+            Assert.InRange(Vector3.Angle(cam.forward, look), 0f, 0.01f);
+            GM.SetSpeed(3);
             Game.Until(() => GM.flights.active.Count == 1, 20);
             var f = GM.flights.active[0];
             Assert.Equal("EARTH > MOON", f.Name);

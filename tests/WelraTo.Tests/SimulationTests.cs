@@ -282,12 +282,20 @@ namespace WelraTo.Tests
             Start();
             var e = Earth;
             e.clock = 0.2f;
-            Put(e, "garage", -12, 0, true);
-            var quarry = Put(e, "quarry", 12, 0, true);
+            Put(e, "garage", -30, 0, true);
+            var quarry = Put(e, "quarry", 30, 0, true);
             Until(() => quarry.TruckBoosted, 60);
             Run(0.5f);
             Assert.Equal(1.25f, quarry.BoostFactor);
             Assert.Equal(1.25f, quarry.efficiency, 2);
+
+            // A ring of Megapacks on cells 24 to 39 walls in the HQ (cells 30 to 33) and the spot
+            // beside it: the HQ leg is given up and the truck keeps renewing the 30 s boost.
+            for (int c = 24; c <= 38; c += 2)
+                foreach (var (x, y) in new[] { (c, 24), (c, 38), (24, c), (38, c) })
+                    Put(e, "megapack", (x - 31) * 2, (y - 31) * 2, false);
+            Run(40);
+            Assert.True(quarry.TruckBoosted);
         }
 
         // ---------------- A11 corrosion and breakdowns ----------------
