@@ -27,7 +27,7 @@ namespace WelraTo
         public bool hq, highBay, tower, shipyard, launchPad, depot, unique;
         public bool hidden;
         public string requires;
-        public Vector3 WorldSize => new Vector3(size.x * 2f, height, size.y * 2f);
+        public Vector3 WorldSize => new Vector3(size.x * Grid.Cell, height, size.y * Grid.Cell);
 
         public string CostText()
         {

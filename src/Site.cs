@@ -12,19 +12,19 @@ namespace WelraTo
         public bool unlocked;
 
         /// <summary>
-        /// Indexed by (int)Res, so every Res value must be below 8.
+        /// Indexed by (int)Res, so every Res value must be below RH.ResCount.
         /// </summary>
-        public readonly float[] stock = new float[8];
-        public readonly float[] cap = new float[8];
-        public readonly float[] rate = new float[8];   // per minute, smoothed
-        private readonly float[] rateAcc = new float[8];
+        public readonly float[] stock = new float[RH.ResCount];
+        public readonly float[] cap = new float[RH.ResCount];
+        public readonly float[] rate = new float[RH.ResCount];   // per minute, smoothed
+        private readonly float[] rateAcc = new float[RH.ResCount];
         private float rateTimer;
 
         public readonly List<Building> buildings = new List<Building>();
         public readonly List<TeslaBot> bots = new List<TeslaBot>();
         public readonly List<Cybertruck> trucks = new List<Cybertruck>();
         public readonly List<Colonist> colonists = new List<Colonist>();
-        public readonly bool[,] pads = new bool[64, 64];
+        public readonly bool[,] pads = new bool[Grid.N, Grid.N];
 
         public float powerGen, powerUse, powerFactor = 1f;
         public float battery, batteryCap;
@@ -471,7 +471,7 @@ namespace WelraTo
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
             var tris = new List<int>();
-            // Loops Grid.N over a 64×64 array, so Grid.N must not exceed 64.
+            // The pads array is Grid.N by Grid.N.
             for (int x = 0; x < Grid.N; x++)
                 for (int y = 0; y < Grid.N; y++)
                 {
@@ -548,9 +548,9 @@ namespace WelraTo
 
         public void RecalcCaps()
         {
-            // All 8 slots start at 100, the Credits slot included, though Cap never reads it.
+            // Every slot starts at 100, the Credits slot included, though Cap never reads it.
             // Stock is not trimmed to a lowered cap.
-            for (int i = 0; i < 8; i++) cap[i] = 100f;   // small personal buffer on every base
+            for (int i = 0; i < RH.ResCount; i++) cap[i] = 100f;   // small personal buffer on every base
             batteryCap = 0; housing = 0;
             foreach (var b in buildings)
                 if (b.Built)
@@ -647,7 +647,7 @@ namespace WelraTo
             rateTimer += dt;
             if (rateTimer >= 3f)
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < RH.ResCount; i++)
                 {
                     // Rate is per minute and eased 60% toward the latest window. 6 units in 3 s is
                     // 120/min, which moves a rate of 0 to 72.
@@ -749,7 +749,7 @@ namespace WelraTo
             {
                 // Slows with power: at factor 0.5 an Earth ship takes 80 s instead of 40.
                 shipBuild += dt * powerFactor;
-                float req = id == SiteId.Earth ? 40f : 45f;
+                float req = id == SiteId.Earth ? Defs.EarthShipBuild : Defs.MoonShipBuild;
                 if (shipBuild >= req)
                 {
                     shipBuild = -1f; shipsReady++;
@@ -759,9 +759,9 @@ namespace WelraTo
         }
 
         /// <summary>
-        /// Must use the same 40 and 45 s as Simulate.
+        /// Must use the same build times as Simulate.
         /// </summary>
-        public float ShipBuildProgress => shipBuild < 0 ? 0 : shipBuild / (id == SiteId.Earth ? 40f : 45f);
+        public float ShipBuildProgress => shipBuild < 0 ? 0 : shipBuild / (id == SiteId.Earth ? Defs.EarthShipBuild : Defs.MoonShipBuild);
 
         // ---------- site launch site resolution ----------
 
