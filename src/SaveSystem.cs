@@ -40,9 +40,9 @@ namespace WelraTo
             foreach (var s in g.sites)
             {
                 var ss = new SaveSite { unlocked = s.unlocked, stock = (float[])s.stock.Clone(), clock = s.clock, battery = s.battery, shipBuild = s.shipBuild, shipsReady = s.shipsReady, parked = s.parkedShips.Count, morale = s.morale };
-                // The 64x64 pad grid is packed as x * 64 + z, so (3, 5) becomes 197; Load decodes
-                // with / 64 and % 64.
-                for (int x = 0; x < 64; x++) for (int z = 0; z < 64; z++) if (s.pads[x, z]) ss.pads.Add(x * 64 + z);
+                // The pad grid is packed as x * Grid.N + z, so (3, 5) becomes 197; Load decodes
+                // with / Grid.N and % Grid.N.
+                for (int x = 0; x < Grid.N; x++) for (int z = 0; z < Grid.N; z++) if (s.pads[x, z]) ss.pads.Add(x * Grid.N + z);
                 // Buildings are keyed by def id; Load skips ids missing from Defs.All.
                 foreach (var b in s.buildings) ss.buildings.Add(new SaveBuilding { id = b.def.id, pos = b.transform.position, yaw = b.yaw, hp = b.hp, progress = b.progress, built = b.Built, enabled = b.enabledByPlayer, uid = b.uid });
                 // Colonists keep only their name; Load respawns them at random spots.
@@ -73,7 +73,7 @@ namespace WelraTo
             {
                 var s = g.sites[i]; var ss = d.sites[i];
                 s.unlocked = ss.unlocked; s.clock = ss.clock; s.shipsReady = ss.shipsReady; s.shipBuild = ss.shipBuild; s.morale = ss.morale;
-                foreach (int p in ss.pads) s.SetPad(p / 64, p % 64, true);
+                foreach (int p in ss.pads) s.SetPad(p / Grid.N, p % Grid.N, true);
                 foreach (var b in ss.buildings)
                 {
                     if (!Defs.All.TryGetValue(b.id, out var def)) continue;
@@ -85,9 +85,9 @@ namespace WelraTo
                 // Caps are recomputed from the restored buildings before stock and battery are
                 // written back.
                 s.RecalcCaps();
-                // Copies at most 8 entries; any slots beyond a shorter array keep their current
-                // values.
-                for (int r = 0; r < 8 && r < ss.stock.Length; r++) s.stock[r] = ss.stock[r];
+                // Copies at most RH.ResCount entries; any slots beyond a shorter array keep their
+                // current values.
+                for (int r = 0; r < RH.ResCount && r < ss.stock.Length; r++) s.stock[r] = ss.stock[r];
                 s.battery = ss.battery;
                 // Parked ships are restored by count only, each at a free landing spot.
                 for (int k = 0; k < ss.parked; k++) s.ParkShip(null, s.FreeLandingSpot());
