@@ -38,9 +38,8 @@ namespace WelraTo
         int PadCount(SiteId s)
         {
             int c = 0; var si = S(s);
-            // This scans a fixed 64 by 64 area of 4096 cells, so the pads array must be at least
-            // that size on both axes.
-            for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) if (si.pads[x, y]) c++;
+            // This scans the whole Grid.N by Grid.N pads array.
+            for (int y = 0; y < Grid.N; y++) for (int x = 0; x < Grid.N; x++) if (si.pads[x, y]) c++;
             return c;
         }
         /// <summary>
@@ -82,7 +81,7 @@ namespace WelraTo
                     title = "Assemble a Starship", hint = "Select the High Bay and press BUILD STARSHIP.",
                     done = () => S(SiteId.Earth).shipsReady > 0 || G.flights.launches > 0, progress = () => S(SiteId.Earth).ShipBuildProgress,
                     reward = 300, buildId = "highbay", },
-                Stock(SiteId.Earth, Res.Propellant, 700, "A trip to the Moon burns " + 700 + " propellant. Tank Farms raise storage.", 300),
+                Stock(SiteId.Earth, Res.Propellant, Defs.FuelEarthMoon, "A trip to the Moon burns " + Defs.FuelEarthMoon + " propellant. Tank Farms raise storage.", 300),
                 new Objective {
                     title = "Launch to the Moon", hint = "Open MISSIONS (M) and launch. Watch the weather: storms mean disaster.",
                     done = () => S(SiteId.Moon).unlocked, reward = 1000,
@@ -111,7 +110,7 @@ namespace WelraTo
                     progress = () => S(SiteId.Moon).ShipBuildProgress,
                     reward = 400, buildId = "shipyard",
                 },
-                Stock(SiteId.Moon, Res.Propellant, 900, "Mars is far. Fill the depot.", 400),
+                Stock(SiteId.Moon, Res.Propellant, Defs.FuelMoonMars, "Mars is far. Fill the depot.", 400),
                 new Objective {
                     title = "Launch the colony ship to Mars", hint = "Open MISSIONS from the Moon. The Mars Colony Kit and 4 colonists ride along.",
                     done = () => S(SiteId.Mars).unlocked, reward = 1500,
