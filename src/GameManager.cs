@@ -862,7 +862,7 @@ namespace WelraTo
                 var hqDef = Defs.HQ(dest.id);
                 // Cells are 2 units wide with cell 32 at the origin. Cell (40, 28) gives an offset
                 // of (16, 0, -8). The HQ sits at that cell, not exactly at the landing spot.
-                var p = dest.Ground(dest.Origin + new Vector3((loc.x - 32) * 2f, 0, (loc.y - 32) * 2f));
+                var p = dest.Ground(dest.Origin + new Vector3((loc.x - 32) * Grid.Cell, 0, (loc.y - 32) * Grid.Cell));
                 var hq = Building.Create(hqDef, dest, p, 0f, true);
                 hq.padCoverage = 1f;
                 FX.Dust(p, 10f, DustColor(dest.id), 60);
@@ -889,7 +889,7 @@ namespace WelraTo
             var hub = dest.HQ;
             int n = 0;
             // Resource slots 1..7 are delivered; slot 0 is never taken from cargo.
-            for (int r = 1; r < 8; r++)
+            for (int r = 1; r < RH.ResCount; r++)
             {
                 if (f.cargo[r] <= 0) continue;
                 float added = dest.Add((Res)r, f.cargo[r]);
