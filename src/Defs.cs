@@ -173,8 +173,8 @@ namespace WelraTo
             mwater.power = -6; mwater.input = R(Res.Ice, 18); mwater.output = R(Res.Water, 18); mwater.requires = "ice_mine";
             var mfarm = D("moon_greenhouse", M, Style.Greenhouse, "Lunar Greenhouse", "LED-lit hydroponics. Grows food under the black sky.", 300, Defs.EarthShipBuild, 3, 3, 14, 6);
             mfarm.power = -10; mfarm.input = R(Res.Water, 10); mfarm.output = R(Res.Food, 20); mfarm.requires = "moon_melter";
-            var moonbase = D("depot", M, Style.Depot, "Propellant Depot", "The refuelling station for the road to Mars.", 420, 80, 3, 3, 16, 8);
-            moonbase.storage = R(Res.Propellant, 2500); moonbase.depot = true;
+            var depot = D("depot", M, Style.Depot, "Propellant Depot", "The refuelling station for the road to Mars.", 420, 80, 3, 3, 16, 8);
+            depot.storage = R(Res.Propellant, 2500); depot.depot = true;
             var moonbot = D("moon_botbay", M, Style.BotBay, "Bot Workshop", "Builds 2 more Tesla Bots.", 360, 60, 3, 3, 14, 6);
             moonbot.bots = 2; moonbot.power = -4;
             var shipyard = D("shipyard", M, Style.Shipyard, "Lunar Shipyard", "Low gravity makes Mars ships cheaper to assemble.",
@@ -207,9 +207,9 @@ namespace WelraTo
             farm.power = -8; farm.input = R(Res.Water, 10); farm.output = R(Res.Food, 24); farm.requires = "reclaimer";
             var mine = D("iron_mine", X, Style.Quarry, "Iron Mine", "Mars is literally rusty. Dig it up.", 200, 10, 3, 3, 10, 4);
             mine.power = -6; mine.output = R(Res.Ore, 24);
-            var maras = D("foundry", X, Style.Mill, "Foundry", "Martian steel for a Martian future.", 300, 30, 3, 3, 14, 7);
+            var foundry = D("foundry", X, Style.Mill, "Foundry", "Martian steel for a Martian future.", 300, 30, 3, 3, 14, 7);
             // 24 ore gives only 12 steel, a 2:1 ratio and worse than on the Moon or Earth.
-            maras.power = -12; maras.input = R(Res.Ore, 24); maras.output = R(Res.Steel, 12); maras.requires = "iron_mine";
+            foundry.power = -12; foundry.input = R(Res.Ore, 24); foundry.output = R(Res.Steel, 12); foundry.requires = "iron_mine";
             var dome = D("hab_dome", X, Style.Habitat, "Hab Dome", "Housing for 6 colonists.", 340, 60, 3, 3, 16, 7);
             dome.power = -4; dome.housing = 6;
             var heatX = D("mars_heater", X, Style.Heater, "Thermal Heater", "Protects nearby structures from -90C nights.",
