@@ -99,18 +99,15 @@ namespace WelraTo
             var mp = D("megapack", E, Style.Battery, "Megapack", "Stores surplus power for the night.", 240, 0, 2, 2, 8, 3);
             mp.battery = 300;
 
-            // The credit cost is tied to EarthShipSteel (220), so changing that constant reprices
-            // the quarry. Tank Farm, Optimus Factory, the batteries, the Ice Drill, the Kilopower
-            // on Mars and several steel costs are likewise tied to ship or fuel constants.
-            var quarry = D("quarry", E, Style.Quarry, "Ore Quarry", "Digs iron ore out of the Texas coast.", Defs.EarthShipSteel, 0, 3, 3, 10, 5);
+            var quarry = D("quarry", E, Style.Quarry, "Ore Quarry", "Digs iron ore out of the Texas coast.", 220, 0, 3, 3, 10, 5);
             // 45 ore is exactly the Steel Mill's input, so one quarry feeds one mill.
             quarry.power = -6; quarry.output = R(Res.Ore, 45);
             var mill = D("mill", E, Style.Mill, "Steel Mill", "Turns ore into 30X stainless steel.", 380, 0, 3, 4, 14, 8);
             // 45 ore becomes 30 steel, a ratio of 3:2.
             mill.power = -12; mill.input = R(Res.Ore, 45); mill.output = R(Res.Steel, 30); mill.requires = "quarry";
-            var metha = D("methalox", E, Style.Plant, "Methalox Plant", "Produces liquid methane and oxygen propellant.", 420, Defs.EarthShipBuild, 3, 3, 14, 8);
+            var metha = D("methalox", E, Style.Plant, "Methalox Plant", "Produces liquid methane and oxygen propellant.", 420, 40, 3, 3, 14, 8);
             metha.power = -14; metha.output = R(Res.Propellant, 70); metha.requires = "mill";
-            var tank = D("tankfarm", E, Style.Tank, "Tank Farm", "Cryogenic storage for propellant.", Defs.FuelMoonEarth, 30, 3, 3, 10, 7);
+            var tank = D("tankfarm", E, Style.Tank, "Tank Farm", "Cryogenic storage for propellant.", 250, 30, 3, 3, 10, 7);
             tank.storage = R(Res.Propellant, 1500);
             var wh = D("warehouse", E, Style.Warehouse, "Warehouse", "More room for ore and steel.", 200, 0, 3, 3, 9, 5);
             wh.storage = R(Res.Ore, 600, Res.Steel, 600);
@@ -119,7 +116,7 @@ namespace WelraTo
 
             // Where the bots come from, and how stock gets around the lot.
             var bot = D("botbay", E, Style.BotBay, "Optimus Factory", "Assembles 2 more Tesla Bots for building and repairs.",
-                        CargoCapacity, Defs.EarthShipBuild, 3, 3, 14, 6);
+                        400, 40, 3, 3, 14, 6);
             bot.bots = 2; bot.power = -4;
             var garage = D("garage", E, Style.Garage, "Cybertruck Depot", "A Cybertruck hauls cargo, boosting nearby production by 25%.",
                            300, 0, 3, 3, 10, 5); garage.trucks = 1;
@@ -144,7 +141,7 @@ namespace WelraTo
                             Res.Oxygen, 300, Res.Water, 200, Res.Food, 200);
             var msol = D("moon_solar", M, Style.SolarTower, "Vertical Solar Tower", "Tracks the low polar sun. No output during lunar night.", 200, 25, 2, 2, 10, 9);
             msol.power = 20; msol.solar = true;
-            var mbat = D("moon_battery", M, Style.Battery, "Lunar Battery", "Bank power for the long lunar night.", Defs.EarthShipSteel, 30, 2, 2, 9, 3);
+            var mbat = D("moon_battery", M, Style.Battery, "Lunar Battery", "Bank power for the long lunar night.", 220, 30, 2, 2, 9, 3);
             mbat.battery = 450;
             var mrea = D("moon_reactor", M, Style.Reactor, "Kilopower Reactor", "Fission power that does not care about the dark.", 650, 110, 2, 2, 20, 6);
             mrea.power = 18;
@@ -156,7 +153,7 @@ namespace WelraTo
             var exc = D("excavator", M, Style.Quarry, "Regolith Excavator", "Scoops regolith for metal extraction.", 200, 20, 3, 3, 10, 4);
             // 24 ore matches the smelter's input one to one.
             exc.power = -6; exc.output = R(Res.Ore, 24);
-            var smelt = D("smelter", M, Style.Mill, "Regolith Smelter", "Extracts metal from regolith. Local steel!", 320, Defs.EarthShipBuild, 3, 3, 14, 7);
+            var smelt = D("smelter", M, Style.Mill, "Regolith Smelter", "Extracts metal from regolith. Local steel!", 320, 40, 3, 3, 14, 7);
             // 24 ore becomes 16 steel, the same 3:2 ratio as on Earth.
             smelt.power = -12; smelt.input = R(Res.Ore, 24); smelt.output = R(Res.Steel, 16); smelt.requires = "excavator";
             var electro = D("electrolysis", M, Style.Electro, "Electrolysis Plant", "Splits ice into oxygen and rocket propellant.", 360, 50, 3, 3, 14, 7);
@@ -165,13 +162,12 @@ namespace WelraTo
                           150, 20, 2, 2, 8, 4);
             heatL.power = -6; heatL.heatRadius = 16;
             var deflL = D("moon_defense", M, Style.Defense, "Meteor Defense Battery", "Radar-guided interceptor missiles shoot down incoming meteors before they hit your base.", 380, 60, 2, 2, 14, 5);
-            // The range is MoonShipBuild (45), so it changes with the ship build constant.
-            deflL.power = -6; deflL.defenseRange = Defs.MoonShipBuild;
+            deflL.power = -6; deflL.defenseRange = 45;
             var hab = D("moon_hab", M, Style.Habitat, "Lunar Habitat", "Pressurised home for 4 crew.", 320, 50, 3, 3, 14, 6);
             hab.power = -4; hab.housing = 4;
             var mwater = D("moon_melter", M, Style.Electro, "Ice Melter", "Melts and filters ice into drinking water for the crew.", 200, 25, 3, 3, 10, 5);
             mwater.power = -6; mwater.input = R(Res.Ice, 18); mwater.output = R(Res.Water, 18); mwater.requires = "ice_mine";
-            var mfarm = D("moon_greenhouse", M, Style.Greenhouse, "Lunar Greenhouse", "LED-lit hydroponics. Grows food under the black sky.", 300, Defs.EarthShipBuild, 3, 3, 14, 6);
+            var mfarm = D("moon_greenhouse", M, Style.Greenhouse, "Lunar Greenhouse", "LED-lit hydroponics. Grows food under the black sky.", 300, 40, 3, 3, 14, 6);
             mfarm.power = -10; mfarm.input = R(Res.Water, 10); mfarm.output = R(Res.Food, 20); mfarm.requires = "moon_melter";
             var depot = D("depot", M, Style.Depot, "Propellant Depot", "The refuelling station for the road to Mars.", 420, 80, 3, 3, 16, 8);
             depot.storage = R(Res.Propellant, 2500); depot.depot = true;
@@ -192,18 +188,18 @@ namespace WelraTo
                             Res.Oxygen, 400, Res.Water, 300, Res.Food, 400);
             var xsol = D("mars_solar", X, Style.Solar, "Solar Array", "Weak sunlight, and dust storms smother it.", 180, 20, 3, 3, 9, 2);
             xsol.power = 18; xsol.solar = true;
-            var xbat = D("mars_battery", X, Style.Battery, "Battery Bank", "Stores power for frozen nights.", Defs.EarthShipSteel, 30, 2, 2, 9, 3);
+            var xbat = D("mars_battery", X, Style.Battery, "Battery Bank", "Stores power for frozen nights.", 220, 30, 2, 2, 9, 3);
             xbat.battery = 450;
-            var xrea = D("mars_reactor", X, Style.Reactor, "Kilopower Reactor", "Storm-proof fission power.", Defs.EarthShipCredits, 100, 2, 2, 20, 6);
+            var xrea = D("mars_reactor", X, Style.Reactor, "Kilopower Reactor", "Storm-proof fission power.", 600, 100, 2, 2, 20, 6);
             xrea.power = 22;
-            var xdrill = D("ice_drill", X, Style.Drill, "Ice Drill", "Drills subsurface water ice.", Defs.EarthShipSteel, 30, 3, 3, 12, 7);
+            var xdrill = D("ice_drill", X, Style.Drill, "Ice Drill", "Drills subsurface water ice.", 220, 30, 3, 3, 12, 7);
             // 24 ice is less than the reclaimer (20) and Sabatier (12) need together, which is 32.
             xdrill.power = -8; xdrill.output = R(Res.Ice, 24);
             var xwat = D("reclaimer", X, Style.Electro, "Water Reclaimer", "Melts and filters ice into drinkable water.", 200, 20, 3, 3, 10, 6);
             xwat.power = -6; xwat.input = R(Res.Ice, 20); xwat.output = R(Res.Water, 20); xwat.requires = "ice_drill";
             var moxie = D("moxie", X, Style.Moxie, "MOXIE O2 Plant", "Cracks CO2 from the atmosphere into breathable oxygen.", 260, 30, 3, 3, 12, 6);
             moxie.power = -10; moxie.output = R(Res.Oxygen, 26);
-            var farm = D("greenhouse", X, Style.Greenhouse, "Greenhouse", "Hydroponic farm: water in, food out.", 300, Defs.EarthShipBuild, 3, 3, 14, 6);
+            var farm = D("greenhouse", X, Style.Greenhouse, "Greenhouse", "Hydroponic farm: water in, food out.", 300, 40, 3, 3, 14, 6);
             farm.power = -8; farm.input = R(Res.Water, 10); farm.output = R(Res.Food, 24); farm.requires = "reclaimer";
             var mine = D("iron_mine", X, Style.Quarry, "Iron Mine", "Mars is literally rusty. Dig it up.", 200, 10, 3, 3, 10, 4);
             mine.power = -6; mine.output = R(Res.Ore, 24);
