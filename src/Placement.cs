@@ -83,8 +83,8 @@ namespace WelraTo
             ShowDefense = d.defenseRange > 0f;
             rangeRing.SetActive(true);
             rangeRing.transform.position = S.Origin + Vector3.up * 0.3f;
-            // The ring radius of 58 must stay in step with the limits in Check and PadCellOk.
-            rangeRing.transform.localScale = Vector3.one * 58f * 2f / 0.85f;
+            // The ring radius is the same build radius that Check and PadCellOk test against.
+            rangeRing.transform.localScale = Vector3.one * Grid.BuildRadius * 2f / 0.85f;
             if (Raycast(out var p0))
             {
                 ghostPos = targetPos = p0;
@@ -99,7 +99,7 @@ namespace WelraTo
             mode = Mode.Pads;
             rangeRing.SetActive(true);
             rangeRing.transform.position = S.Origin + Vector3.up * 0.3f;
-            rangeRing.transform.localScale = Vector3.one * 58f * 2f / 0.85f;
+            rangeRing.transform.localScale = Vector3.one * Grid.BuildRadius * 2f / 0.85f;
             GameManager.I.hud.Toast("Click and drag to lay foundation pads. Right-click to finish.", RH.Cyan);
         }
 
@@ -159,7 +159,7 @@ namespace WelraTo
             // Turns the snapped minimum cell back into a world centre. Cells are 2 units wide and
             // index 32 starts at the site origin, so a 3-wide footprint at min.x 30 gives (30 - 32
             // + 1.5) * 2 = -1.
-            var o = new Vector3((min.x - 32 + size.x / 2f) * 2f, 0, (min.y - 32 + size.y / 2f) * 2f);
+            var o = new Vector3((min.x - Grid.N / 2 + size.x / 2f) * Grid.Cell, 0, (min.y - Grid.N / 2 + size.y / 2f) * Grid.Cell);
             return S.Ground(S.Origin + o);
         }
 
@@ -220,7 +220,7 @@ namespace WelraTo
             // The footprint's farthest reach must stay inside radius 58: distance from origin plus
             // half the larger side in world units (2 per cell). For a 3x2 footprint centred 50
             // away, 50 + 3 = 53 passes, but at 56 it reaches 59 and fails.
-            if (RH.Flat(local).magnitude + Mathf.Max(size.x, size.y) * 2f * 0.5f > 58f)
+            if (RH.Flat(local).magnitude + Mathf.Max(size.x, size.y) * Grid.Cell * 0.5f > Grid.BuildRadius)
             {
                 why = "Outside the build zone"; return false;
             }
@@ -390,8 +390,8 @@ namespace WelraTo
         {
             if (!Grid.InGrid(x, y) || S.HasPad(x, y)) return false;
             if (Occupied(x, y)) return false;
-            // Pads use the same radius of 58, but it is tested on each cell centre only.
-            return Grid.CellCentre(x, y).magnitude < 58f;
+            // Pads use the same build radius, but it is tested on each cell centre only.
+            return Grid.CellCentre(x, y).magnitude < Grid.BuildRadius;
         }
 
         void UpdateSelect()
