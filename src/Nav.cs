@@ -53,8 +53,8 @@ namespace WelraTo
             if (cache.key != v)
             {
                 cache.key = v;
-                cache.blocked0 = new bool[64, 64];
-                cache.blocked1 = new bool[64, 64];
+                cache.blocked0 = new bool[Grid.N, Grid.N];
+                cache.blocked1 = new bool[Grid.N, Grid.N];
                 foreach (Building b in s.buildings)
                 {
                     // Each footprint cell also marks its 8 neighbours in the grown grid; cells
@@ -159,14 +159,14 @@ namespace WelraTo
             Vector2Int b0 = NearestFree(g, Cell(s, to));
             // Cell-unit coordinates for LineFree: a cell is 2 world units and Origin sits at 32,
             // so an x offset of 10 maps to 37.0. These are unsnapped, unlike a0 and b0.
-            Vector2 fromF = new Vector2((from - s.Origin).x / 2f + 32f, (from - s.Origin).z / 2f + 32f);
-            Vector2 toF = new Vector2((to - s.Origin).x / 2f + 32f, (to - s.Origin).z / 2f + 32f);
+            Vector2 fromF = new Vector2((from - s.Origin).x / Grid.Cell + Grid.N / 2, (from - s.Origin).z / Grid.Cell + Grid.N / 2);
+            Vector2 toF = new Vector2((to - s.Origin).x / Grid.Cell + Grid.N / 2, (to - s.Origin).z / Grid.Cell + Grid.N / 2);
             // A clear straight line returns just the goal and skips the search.
             if (LineFree(g, fromF, toF)) { result.Add(to); return result; }
 
             // search area: the grid plus a margin on every side, so routes may step just outside it
             const int P = 6;
-            int size = 64 + P * 2;
+            int size = Grid.N + P * 2;
             float[,] cost = new float[size, size];
             Vector2Int[,] parent = new Vector2Int[size, size];
             bool[,] done = new bool[size, size];
