@@ -207,12 +207,11 @@ public class Colonist : MonoBehaviour {
         Vector3 step = RH.Flat(path.Next(site, transform.position, dest) - transform.position);
         // Floored so the division below never divides by zero.
         float rem = Mathf.Max(0.001f, step.magnitude);
-        // Local speed cap, shadowing the target field: 3.2 on Mars, 2.6 on the Moon, halved below
-        // 40 health.
-        float target = (site.id == SiteId.Moon ? 2.6f : 3.2f) * (health < 40 ? 0.5f : 1);
+        // Speed cap: 2.6 on the Moon, 3.2 elsewhere, halved below 40 health.
+        float maxSpeed = (site.id == SiteId.Moon ? 2.6f : 3.2f) * (health < 40 ? 0.5f : 1);
         if (dist < 0.5f) { speed = 0; return true; }
         // Accelerates at 6 per second squared; from rest, 3.2 is reached in about 0.53 s.
-        speed = Mathf.MoveTowards(speed, target, dt * 6);
+        speed = Mathf.MoveTowards(speed, maxSpeed, dt * 6);
         // Capped at the remaining step so the waypoint is not overshot.
         Vector3 p = transform.position + step / rem * Mathf.Min(rem, speed * dt);
         // Sidestep at 2 units per second when the next spot is blocked and the current one is not;
