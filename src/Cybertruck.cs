@@ -31,7 +31,7 @@ namespace WelraTo
         private readonly PathFollow path = new PathFollow { clearance = 1 };
         private readonly List<Transform> wheels = new List<Transform>();
         private readonly List<Vector3> wheelAxes = new List<Vector3>();
-        private readonly List<Quaternion> wheelBase = new List<Quaternion>();
+        private readonly List<Quaternion> wheelRest = new List<Quaternion>();
         private readonly List<bool> wheelFront = new List<bool>();
         private float wheelRadius = 0.45f;
 
@@ -42,7 +42,7 @@ namespace WelraTo
             if (rs.Length == 0) return;
             var b = rs[0].bounds;
             foreach (var r in rs) b.Encapsulate(r.bounds);
-            var ink = Vector3.zero;
+            var toHead = Vector3.zero;
             foreach (var mr in body.GetComponentsInChildren<MeshRenderer>())
             {
                 var mf = mr.GetComponent<MeshFilter>();
@@ -52,14 +52,14 @@ namespace WelraTo
                 {
                     // If several submeshes match, the last one wins.
                     if (m[j] != null && m[j].name.Contains("ct_head"))
-                        ink = mr.transform.TransformPoint(mf.sharedMesh.GetSubMesh(j).bounds.center) - b.center;
+                        toHead = mr.transform.TransformPoint(mf.sharedMesh.GetSubMesh(j).bounds.center) - b.center;
                 }
             }
-            ink.y = 0;
+            toHead.y = 0;
             // With no head glass found or it sits at the centre, assume the longer horizontal side
             // is the front.
-            if (ink.sqrMagnitude < 0.01f) ink = b.size.x > b.size.z ? Vector3.right : Vector3.forward;
-            var rot0 = Quaternion.FromToRotation(ink.normalized, root.forward);
+            if (toHead.sqrMagnitude < 0.01f) toHead = b.size.x > b.size.z ? Vector3.right : Vector3.forward;
+            var rot0 = Quaternion.FromToRotation(toHead.normalized, root.forward);
             body.rotation = rot0 * body.rotation;
             // Pivot about the root's position, not the body's own pivot, so the body stays centred
             // on the truck.
@@ -100,7 +100,7 @@ namespace WelraTo
                     // Such a mesh is skipped entirely, so it never spins or steers.
                     if (wc.magnitude > wsz.magnitude * 0.25f) continue;
                 }
-                v.wheels.Add(t); v.wheelAxes.Add(axis); v.wheelBase.Add(t.localRotation);
+                v.wheels.Add(t); v.wheelAxes.Add(axis); v.wheelRest.Add(t.localRotation);
                 // Front is judged in truck space, so OrientForward must have run first.
                 v.wheelFront.Add(v.transform.InverseTransformPoint(t.position).z > 0);
                 if (wmf != null && wmf.sharedMesh != null)
@@ -381,15 +381,15 @@ namespace WelraTo
             // Full braking at 7.5 gives about 2.6° nose-down; full acceleration at 3.2 gives about
             // −1.1°.
             pitchK = Mathf.Lerp(pitchK, Mathf.Clamp(-dv * 0.35f, -3, 3), dt * 5);
-            rollK = Mathf.Lerp(rollK, Mathf.Clamp(-lat * 0.9f, -4.5f, Grip), dt * 5);
-            float sn = site.HeightAt(np + transform.forward * 2.5f * K);
-            float so = site.HeightAt(np - transform.forward * 2.5f * K);
-            float sut = site.HeightAt(np + transform.right * 1.1f * K);
-            float sp = site.HeightAt(np - transform.right * 1.1f * K);
+            rollK = Mathf.Lerp(rollK, Mathf.Clamp(-lat * 0.9f, -4.5f, 4.5f), dt * 5);
+            float hFront = site.HeightAt(np + transform.forward * 2.5f * K);
+            float hBack = site.HeightAt(np - transform.forward * 2.5f * K);
+            float hRight = site.HeightAt(np + transform.right * 1.1f * K);
+            float hLeft = site.HeightAt(np - transform.right * 1.1f * K);
             // The divisor is the spacing of the two height samples: 2 × 2.5 × K ≈ 3.571.
-            float pitch = Mathf.Atan2(so - sn, 3.5714288f) * Mathf.Rad2Deg;
+            float pitch = Mathf.Atan2(hBack - hFront, 3.5714288f) * Mathf.Rad2Deg;
             // The divisor is the sample spacing 2 × 1.1 × K ≈ 1.571.
-            float roll = Mathf.Atan2(sut - sp, 1.5714287f) * Mathf.Rad2Deg;
+            float roll = Mathf.Atan2(hRight - hLeft, 1.5714287f) * Mathf.Rad2Deg;
             body.localRotation = Quaternion.Euler(pitch + pitchK, 0, roll + rollK) * bodyRest;
 
             // ---- Wheels: hub spin + front-axle steer ----
@@ -400,7 +400,7 @@ namespace WelraTo
                 if (w == null) continue;
                 // Spin turns about the wheel's own axle in its rest frame. Steer is applied
                 // outside it, about the truck's up in the parent's space.
-                var local = wheelBase[i] * Quaternion.AngleAxis(spin, wheelAxes[i]);
+                var local = wheelRest[i] * Quaternion.AngleAxis(spin, wheelAxes[i]);
                 if (wheelFront[i] && w.parent != null)
                 {
                     var sa = w.parent.InverseTransformDirection(transform.up);
@@ -408,8 +408,8 @@ namespace WelraTo
                 }
                 w.localRotation = local;
             }
-            // Site 0 emits half as much dust.
-            var e2 = dust.emission; e2.rateOverTime = Mathf.Abs(speed) * 2.2f * ((int)site.id == 0 ? 0.5f : 1f);
+            // Earth emits half as much dust.
+            var e2 = dust.emission; e2.rateOverTime = Mathf.Abs(speed) * 2.2f * (site.id == SiteId.Earth ? 0.5f : 1f);
             if (tracks != null) tracks.Tick(Mathf.Abs(speed), steer);
         }
 
