@@ -407,7 +407,7 @@ namespace WelraTo
             foreach (float side in new[] { -1f, 1f })
             {
                 const float r = 1.145f;
-                foreach (float fover in new[] { r, -r })
+                foreach (float wheelZ in new[] { r, -r })
                 {
                     // Fender segments arcing over each wheel.
                     for (int i = 0; i < 6; i++)
@@ -415,7 +415,7 @@ namespace WelraTo
                         // Six fender segments centred from 30° to 150°, 24° apart, on a radius of
                         // wheelR + 0.06.
                         float rad = Mathf.Lerp(18f, 162f, (i + 0.5f) / 6f) * Mathf.Deg2Rad;
-                        Vector3 at = new Vector3(side * 0.915f, wheelR + Mathf.Sin(rad) * (wheelR + 0.06f), fover + Mathf.Cos(rad) * (wheelR + 0.06f));
+                        Vector3 at = new Vector3(side * 0.915f, wheelR + Mathf.Sin(rad) * (wheelR + 0.06f), wheelZ + Mathf.Cos(rad) * (wheelR + 0.06f));
                         b.Box(at, new Vector3(0.3f, 0.015f, 0.27f), fender, new Vector3(90f - rad * Mathf.Rad2Deg, 0, 0), 0.004f);
                     }
                 }
@@ -437,15 +437,15 @@ namespace WelraTo
 
             // Mast with an articulated dish.
             b.Rod(new Vector3(-0.42f, 0.62f, 0.95f), new Vector3(-0.42f, 1.62f, 0.95f), 0.022f, trim);
-            var mastDir = new Vector3(-0.42f, 1.62f, 0.95f);
+            var mastTop = new Vector3(-0.42f, 1.62f, 0.95f);
             var dishRot = Quaternion.Euler(-28f, 35f, 0);
-            b.Add(VehicleKit.Dish(0.48f, 0.17f, 24, 5), dish, mastDir, dishRot);
+            b.Add(VehicleKit.Dish(0.48f, 0.17f, 24, 5), dish, mastTop, dishRot);
             for (int i = 0; i < 8; i++)
             {
                 Vector3 d = Quaternion.Euler(0, i * 45f, 0) * Vector3.forward;
-                b.Rod(mastDir + dishRot * (d * 0.04f + Vector3.up * 0f), mastDir + dishRot * (d * 0.48f + Vector3.up * 0.17f), 0.008f, trim, 5);
+                b.Rod(mastTop + dishRot * (d * 0.04f + Vector3.up * 0f), mastTop + dishRot * (d * 0.48f + Vector3.up * 0.17f), 0.008f, trim, 5);
             }
-            b.Rod(mastDir, mastDir + dishRot * (Vector3.up * 0.3f), 0.012f, trim, 5);
+            b.Rod(mastTop, mastTop + dishRot * (Vector3.up * 0.3f), 0.012f, trim, 5);
 
             // Antenna and TV camera at the front.
             b.Rod(new Vector3(0.42f, 0.62f, 1.1f), new Vector3(0.42f, 1.3f, 1.1f), 0.02f, trim);
@@ -488,10 +488,10 @@ namespace WelraTo
 
             // Wheels: mesh wheels on all four corners, with independent suspension.
             foreach (int side in new[] { -1, 1 })
-            foreach (float fover in new[] { 1.145f, -1.145f })
+            foreach (float wheelZ in new[] { 1.145f, -1.145f })
             {
                 // Front corners steer with the turn, rear corners against it.
-                var w = AddWheel(new Vector3(side * 0.915f, wheelR, fover), fover > 0 ? 1f : -1f, side);
+                var w = AddWheel(new Vector3(side * 0.915f, wheelR, wheelZ), wheelZ > 0 ? 1f : -1f, side);
                 b.CylX(Vector3.zero, wheelR, 0.23f, tread, 24);
                 for (int g = 0; g < 20; g++)
                 {
@@ -689,7 +689,7 @@ namespace WelraTo
             // Frame-rate independent smoothing: at dt = 1/60 s, k is about 0.26 per frame. Snap
             // uses k = 1 so the wheels and body jump straight onto the ground.
             float k = snap ? 1f : 1f - Mathf.Exp(-dt * 18f);
-            float half = transform.position.y;
+            float rootY = transform.position.y;
 
             // Hop physics on the lunar rover: low-gravity bounces over bumps.
             if (kind == RoverKind.Moon)
@@ -715,10 +715,10 @@ namespace WelraTo
             }
 
             // Per-wheel ground follow: hub sits on terrain, then the whole body picks up the average.
-            float frontSum = 0, rearSum = 0, rightSum = 0, leftSum = 0, lowest = 0;
-            int fN = 0, rN = 0, rtN = 0, lfN = 0;
+            float frontSum = 0, rearSum = 0, leftSum = 0, rightSum = 0, hubSum = 0;
+            int fN = 0, rN = 0, lfN = 0, rtN = 0;
             float farZ = 0, nearZ = 0, farX = 0;
-            float steer = yawRate * Mathf.Deg2Rad;
+            float yawRateRad = yawRate * Mathf.Deg2Rad;
 
             foreach (var w in wheels)
             {
@@ -728,14 +728,14 @@ namespace WelraTo
                 Vector3 worldColumn = transform.TransformPoint(new Vector3(w.local.x, 0, w.local.z) / Mathf.Max(.02f, transform.localScale.x));
                 // Hub targets are relative to the root, which Drive keeps on the terrain at its
                 // own pivot. On flat ground with no hop the target is exactly wheelR.
-                float target = site.HeightAt(worldColumn) - half + wheelR + hop;
+                float target = site.HeightAt(worldColumn) - rootY + wheelR + hop;
                 w.hubY = Mathf.Lerp(w.hubY, target, k);
-                lowest += w.hubY;
+                hubSum += w.hubY;
 
                 if (w.local.z > 0.5f) { frontSum += w.hubY; fN++; farZ = w.local.z; }
                 else if (w.local.z < -0.5f) { rearSum += w.hubY; rN++; nearZ = w.local.z; }
-                if (w.side < 0) { rightSum += w.hubY; rtN++; }
-                else { leftSum += w.hubY; lfN++; farX = w.local.x; }
+                if (w.side < 0) { leftSum += w.hubY; lfN++; }
+                else { rightSum += w.hubY; rtN++; farX = w.local.x; }
 
                 w.node.localPosition = new Vector3(w.local.x, w.hubY, w.local.z);
                 w.node.localRotation = Quaternion.Euler(0, w.steerSign * steerVis, 0);
@@ -743,7 +743,7 @@ namespace WelraTo
                 // Wheels roll at the forward speed minus yaw rate times their lateral offset, so
                 // the two sides spin opposite ways when turning on the spot. At 22°/s (0.38 rad/s)
                 // and x = 1.12 the difference is about 0.43 m/s.
-                float slip = speed - steer * w.local.x;
+                float slip = speed - yawRateRad * w.local.x;
                 // Rolled distance over radius gives radians, converted to degrees of spin.
                 w.spinAngle += slip / wheelR * Mathf.Rad2Deg * dt;
                 w.spin.localRotation = Quaternion.Euler(w.spinAngle, 0, 0);
@@ -754,14 +754,14 @@ namespace WelraTo
             // about 6°. Middle Mars wheels, at z = 0.05, count in neither sum.
             float pTarget = Mathf.Atan2(frontSum / Mathf.Max(1, fN) - rearSum / Mathf.Max(1, rN), farZ - nearZ) * Mathf.Rad2Deg;
             // Roll uses the track width 2·|farX|: 2.24 on Mars, 1.83 on the LRV.
-            float rTarget = Mathf.Atan2(leftSum / Mathf.Max(1, lfN) - rightSum / Mathf.Max(1, rtN), 2f * Mathf.Abs(farX)) * Mathf.Rad2Deg;
+            float rTarget = Mathf.Atan2(rightSum / Mathf.Max(1, rtN) - leftSum / Mathf.Max(1, lfN), 2f * Mathf.Abs(farX)) * Mathf.Rad2Deg;
             // Tilts the body by up to 6° with the vertical hop speed while airborne.
             if (hop > 0) pTarget += Mathf.Clamp(hopV * 6f, -6f, 6f);
             pitch = Mathf.Lerp(pitch, pTarget, k);
             roll = Mathf.Lerp(roll, rTarget, k);
             // Average hub height minus wheelR, so the chassis sits at 0 on flat ground and rides
             // up with the wheels over bumps or a hop.
-            chassisY = Mathf.Lerp(chassisY, lowest / wheels.Count - wheelR, k);
+            chassisY = Mathf.Lerp(chassisY, hubSum / wheels.Count - wheelR, k);
             chassis.localPosition = new Vector3(0, chassisY, 0);
             // Pitch is negated because a positive X rotation drops the +Z nose in Unity, and a
             // higher front should lift it.
