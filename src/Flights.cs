@@ -139,8 +139,8 @@ namespace WelraTo
 
             // the ship displayed on the pad is removed; the flying one replaces it
             var launchSite = (readyShip == null) ? from.LaunchSite() : null;
-            var tower = (launchSite != null) ? launchSite.transform.Find("Visual/PadShip") : null;
-            if (tower) Destroy(tower.gameObject);
+            var padShip = (launchSite != null) ? launchSite.transform.Find("Visual/PadShip") : null;
+            if (padShip) Destroy(padShip.gameObject);
 
             // the first launch never fails; later ones carry the site's weather risk
             float risk = launches == 0 ? 0f : from.weather.LaunchRisk;
@@ -265,13 +265,13 @@ namespace WelraTo
             var flame = FX.EngineFlame(rocketRoot, Vector3.up * 0.5f,
                 (stack != null || mz != null) ? 1.4f : 0.8f);
             // engine-glow fill light
-            var olz = new GameObject("EngineLight").AddComponent<Light>();
-            olz.transform.SetParent(rocketRoot, false);
-            olz.transform.localPosition = Vector3.down * 2f;
-            olz.type = LightType.Point; olz.range = 80; olz.intensity = 8;
-            olz.color = new Color(1f, 0.6f, 0.3f);
-            RP.Setup(olz, false);
-            RP.SetIntensity(olz, 8f);
+            var glow = new GameObject("EngineLight").AddComponent<Light>();
+            glow.transform.SetParent(rocketRoot, false);
+            glow.transform.localPosition = Vector3.down * 2f;
+            glow.type = LightType.Point; glow.range = 80; glow.intensity = 8;
+            glow.color = new Color(1f, 0.6f, 0.3f);
+            RP.Setup(glow, false);
+            RP.SetIntensity(glow, 8f);
             ParticleSystem smoke = null;
             if (watch)
             {
