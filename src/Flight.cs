@@ -18,7 +18,7 @@ public class Flight
     public float leg1, refuel, leg2; // phase budgets (refuel: Moon-Base stop only)
     public string kit = "";      // rocket kit that flew this leg
     public int crew;             // crew that flew this leg
-    public float[] cargo = new float[8]; // per-item count
+    public float[] cargo = new float[RH.ResCount]; // per-item count
     public bool waitingFuel;     // parked at Moon Base, refuelling for the second leg
     public bool refueled;        // already paid the Moon-Base refuel stop
     public string status = "In transit";

@@ -64,10 +64,10 @@ namespace WelraTo
             if (from.stock[(int)Res.Propellant] < fuel + cargo[(int)Res.Propellant] - 0.5f)
                 return "Need " + fuel + " propellant to launch (" + Mathf.FloorToInt(from.stock[(int)Res.Propellant]) + ")";
             float total = 0;
-            // Slot 0 is skipped and slots 1 to 7 are checked, so cargo needs at least 8 entries.
+            // Slot 0 is skipped and the rest checked, so cargo needs at least RH.ResCount entries.
             // Propellant cargo counts toward the 400 cap but skips the per-resource check, because
             // the burn check above already covers it.
-            for (int i = 1; i < 8; i++)
+            for (int i = 1; i < RH.ResCount; i++)
             {
                 total += cargo[i];
                 if (i != (int)Res.Propellant && cargo[i] > from.stock[i] + 0.01f)
@@ -115,7 +115,7 @@ namespace WelraTo
             from.Add(Res.Propellant, -fuel);
             // Cargo leaves the launch site now; it only appears at the destination
             // once the ship actually lands (arrival handlers do the inserts)
-            for (int i = 1; i < 8; i++) if (cargo[i] > 0) from.Add((Res)i, -cargo[i]);
+            for (int i = 1; i < RH.ResCount; i++) if (cargo[i] > 0) from.Add((Res)i, -cargo[i]);
 
             // pick a ship: a Starship parked here, else one of the
             // ships ready at the launch pad.
@@ -426,8 +426,8 @@ namespace WelraTo
             }
 
             var f = new Flight { id = nextId++, from = from.id, to = to, crew = crew, kit = kit, moonBuilt = from.id == SiteId.Moon };
-            // The flight keeps its own 8-slot copy of the cargo.
-            System.Array.Copy(cargo, f.cargo, 8);
+            // The flight keeps its own copy of the cargo, one slot per resource.
+            System.Array.Copy(cargo, f.cargo, RH.ResCount);
 
             // plan route
             bool earthMoon = (from.id == SiteId.Earth && to == SiteId.Moon) || (from.id == SiteId.Moon && to == SiteId.Earth);
@@ -544,7 +544,7 @@ namespace WelraTo
                 Tower(dest)?.QueueShipCatch();
                 var site = dest.LaunchSite();
                 int o = 0;
-                for (int i = 1; i < 8; i++)
+                for (int i = 1; i < RH.ResCount; i++)
                 {
                     if (f.cargo[i] <= 0) continue;
                     float add = dest.Add((Res)i, f.cargo[i]);
