@@ -636,7 +636,7 @@ namespace WelraTo
                 else landed = ship;
 
                 gm.rig.EndCinematic();
-                gm.rig.JumpTo(spot, 60f, EarthMoon);
+                gm.rig.JumpTo(spot, 60f, 35f);
                 gm.hud.Letterbox(false);
                 gm.inCinematic = false;
             }
