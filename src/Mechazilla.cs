@@ -475,7 +475,7 @@ namespace WelraTo
             // A built High Bay means a ground rollout. Without one, or when no convoy route
             // exists, the ship is stacked from above.
             Building hb = building.site.Find(b => b.def.highBay && b.Built);
-            if (hb != null) { yield return StartCoroutine(RollOut(hb)); yield break; }
+            if (hb != null) { yield return StartCoroutine(RollOutShip(hb)); yield break; }
             yield return StartCoroutine(StackFromAbove());
         }
 
@@ -488,7 +488,7 @@ namespace WelraTo
         /// Carries the ship on a trailer to a pick point beside the tower. The swung arms lift it
         /// there and turn it back over the booster.
         /// </summary>
-        private IEnumerator RollOut(Building hb)
+        private IEnumerator RollOutShip(Building hb)
         {
             busy = true;
             status = "Rolling Starship out of the High Bay";
@@ -639,7 +639,7 @@ namespace WelraTo
             var field = map.Flood(doorF, default(Vector3), default(Vector3), 0f);
 
             float[] swings = { SwingDeg, SwingDeg + 6f, SwingDeg - 6f, SwingDeg + 12f, SwingDeg - 12f };
-            var options = new List<(float cost, float sign, Vector3 pick, Vector3 along)>();
+            var options = new List<(float cost, float swing, Vector3 pick, Vector3 along)>();
             foreach (float a0 in swings)
             {
                 foreach (float sign in new[] { 1f, -1f })
@@ -694,7 +694,7 @@ namespace WelraTo
                 var road = map.Build(basin, path, 17.8f);
                 if (!map.Valid(road, hb, reach)) continue;
                 var back = PlanReturn(map, road, door, outDir);
-                return new ConvoyPlan { swing = o.sign, pick = o.pick, heading = o.along, road = road, back = back };
+                return new ConvoyPlan { swing = o.swing, pick = o.pick, heading = o.along, road = road, back = back };
             }
             return null;
         }
@@ -757,7 +757,7 @@ namespace WelraTo
         {
             if (towerOutline != null) return towerOutline;
             towerOutline = new List<Rect>();
-            float top = building.transform.position.y;
+            float baseY = building.transform.position.y;
             var cells = new HashSet<Vector2Int>();
             foreach (Transform child in transform)
             {
@@ -776,8 +776,8 @@ namespace WelraTo
                         Vector3 a = ltw.MultiplyPoint3x4(v[tris[t]]);
                         Vector3 b = ltw.MultiplyPoint3x4(v[tris[t + 1]]);
                         Vector3 c = ltw.MultiplyPoint3x4(v[tris[t + 2]]);
-                        if (Mathf.Max(a.y, Mathf.Max(b.y, c.y)) < top + 0.3f) continue;
-                        if (Mathf.Min(a.y, Mathf.Min(b.y, c.y)) > top + 5f) continue;
+                        if (Mathf.Max(a.y, Mathf.Max(b.y, c.y)) < baseY + 0.3f) continue;
+                        if (Mathf.Min(a.y, Mathf.Min(b.y, c.y)) > baseY + 5f) continue;
                         float span = Mathf.Max(Mathf.Max((a - b).magnitude, (b - c).magnitude), (a - c).magnitude);
                         // Samples each triangle on a barycentric grid about 0.4 apart. The cap of
                         // 60 steps limits one triangle to 1891 points.
@@ -786,7 +786,7 @@ namespace WelraTo
                             for (int j = 0; j <= steps - i; j++)
                             {
                                 Vector3 p = a + (b - a) * ((float)i / steps) + (c - a) * ((float)j / steps);
-                                if (p.y < top + 0.3f || p.y > top + 5f) continue;
+                                if (p.y < baseY + 0.3f || p.y > baseY + 5f) continue;
                                 cells.Add(new Vector2Int(Mathf.FloorToInt(p.x / 0.5f), Mathf.FloorToInt(p.z / 0.5f)));
                             }
                     }
