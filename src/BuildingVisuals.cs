@@ -261,8 +261,8 @@ namespace WelraTo
         {
             var root = Kit.Node("Visual", parent);
             var t = root.transform;
-            // Each footprint unit spans two world units: a 4 x 3 footprint gives W = 8 and L = 6.
-            float W = d.size.x * 2, L = d.size.y * 2;
+            // Each footprint unit is one grid cell: a 4 x 3 footprint gives W = 8 and L = 6.
+            float W = d.size.x * Grid.Cell, L = d.size.y * Grid.Cell;
             var win = Window(site);
             var skin = Skin(site);
             var trim = Second(site);
@@ -294,7 +294,7 @@ namespace WelraTo
                 case Style.Solar: // CSP: reflector trough rows
                     KitPro.Box(t, new Vector3(0, 0.08f, 0), new Vector3(W * 0.95f, 0.16f, L * 0.95f), Surf.Concrete, 0.04f);
                     int rows = d.size.y;
-                    // Because L = 2 * size.y, every row is 2 world units deep whatever the
+                    // Because L = size.y * Grid.Cell, every row is one cell deep whatever the
                     // footprint. A depth of 0 draws no rows.
                     float rh = L / rows;
                     for (int i = 0; i < rows; i++)
