@@ -430,8 +430,7 @@ namespace WelraTo
             {
                 if (_smoke != null) return _smoke;
                 int S = 128;
-                var t = new Texture2D(S, S, TextureFormat.RGBA32, true) { name = "smoke", wrapMode = TextureWrapMode.Clamp };
-                _smoke = t;
+                _smoke = new Texture2D(S, S, TextureFormat.RGBA32, true) { name = "smoke", wrapMode = TextureWrapMode.Clamp };
                 var px = new Color[S * S];
                 for (int y = 0; y < S; y++) for (int x = 0; x < S; x++)
                 {
@@ -455,8 +454,7 @@ namespace WelraTo
             {
                 if (_ring != null) return _ring;
                 int S = 128;
-                var t = new Texture2D(S, S, TextureFormat.RGBA32, true) { name = "ring", wrapMode = TextureWrapMode.Clamp };
-                _ring = t;
+                _ring = new Texture2D(S, S, TextureFormat.RGBA32, true) { name = "ring", wrapMode = TextureWrapMode.Clamp };
                 var px = new Color[S * S];
                 for (int y = 0; y < S; y++) for (int x = 0; x < S; x++)
                 {
@@ -613,7 +611,7 @@ namespace WelraTo
                     // The offsets depend on the body, so each SiteId gets its own pattern.
                     float n = TileNoise(u, v, 6, (int)s * 30f) * 0.6f + TileNoise(u, v, 20, (int)s * 30f + 9f) * 0.4f;
                     Color col;
-                    if ((int)s == 0) // Earth
+                    if (s == SiteId.Earth)
                     {
                         // Land starts at n > 0.53 but its blend starts at 0.55, so values between
                         // them take the plain green.
