@@ -596,7 +596,7 @@ namespace WelraTo
             return t;
         }
 
-        // --- body surface texture: Earth continents, Moon maria, Sun granulation
+        // --- body surface texture: Earth continents, Moon maria, Mars dust and polar caps
         public static Texture2D Planet(SiteId s, int w, int h)
         {
             var t = new Texture2D(w, h, TextureFormat.RGB24, true);
@@ -629,7 +629,7 @@ namespace WelraTo
                         float maria = Mathf.Clamp01((TileNoise(u, v, 3, 5) - 0.55f) * 5);
                         col = Color.Lerp(col, new Color(0.22f, 0.22f, 0.24f), maria * 0.7f);
                     }
-                    else // Sun
+                    else // Mars
                     {
                         col = Color.Lerp(new Color(0.45f, 0.16f, 0.07f), new Color(0.85f, 0.45f, 0.22f), n);
                         float spot = Mathf.Clamp01((TileNoise(u, v, 4, 11) - 0.58f) * 5);
