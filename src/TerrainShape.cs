@@ -4,7 +4,7 @@ namespace WelraTo
 {
     public static class TerrainShape
     {
-        public class Field   // cap={max h}, add={əlavə yüksəklik}; sahənin xarici kənarı flat
+        public class Field   // cap={max h}, add={extra height}; the field's outer edge is flat
         {
             public float[,] cap, add;
             public float extent, cell;
@@ -42,7 +42,7 @@ namespace WelraTo
         class Lake
         {
             public Vector2 c; public float r, rot, stretch;
-            public float[] amp = new float[4], ph = new float[4];   // sahil titreməsi — su dairəvi düzəlmir
+            public float[] amp = new float[4], ph = new float[4];   // shore wobble — the water does not come out round
         }
 
         static void Waterways(Field f)
@@ -56,7 +56,7 @@ namespace WelraTo
             var rnd = new System.Random(4207);
             float half = f.extent * 0.5f;
 
-            // 1) GÖLLƏR — bir böyük göl sabit yerdə, qalanları onunla üst-üstə düşmür
+            // 1) LAKES — one big lake at a fixed spot, the others do not overlap it
             var lakes = new System.Collections.Generic.List<Lake> { MakeLake(rnd, new Vector2(-half * 0.62f, -half * 0.42f), 120f) };
             // At most 400 tries for at most 8 lakes, so fewer lakes can come out.
             for (int guard = 0; guard < 400 && lakes.Count < 8; guard++)
@@ -76,7 +76,7 @@ namespace WelraTo
             }
             foreach (var l in lakes) StampLake(f, l);
 
-            // 2) DƏRƏLƏR — hər göldən bir neçə budaq
+            // 2) STREAMS — a few branches from each lake
             foreach (var l in lakes)
             {
                 // Only the first lake (r 120) exceeds 100, since the others are at most 85; the
@@ -95,7 +95,7 @@ namespace WelraTo
                 }
             }
 
-            // 3) GİRİŞ — ən şimala çatan göldən +Z tərəfə bir kanal
+            // 3) INLET — a channel toward +Z from the lake that reaches farthest north
             Lake south = null; float deepest = float.MinValue;
             foreach (var l in lakes)
                 if (Mathf.Abs(l.c.x) > BaseClear + 80f && l.c.y + l.r > deepest) { deepest = l.c.y + l.r; south = l; }
@@ -122,7 +122,7 @@ namespace WelraTo
             return l;
         }
 
-        // sahil radiusu bu bucaqda — elips + dalğa
+        // shore radius at this angle — ellipse + wave
         static float Edge(Lake l, float a)
         {
             float da = a - l.rot;
@@ -136,7 +136,7 @@ namespace WelraTo
             return l.r * ellips * wob / Mathf.Sqrt(l.stretch);
         }
 
-        // göl → hovuz + sahil
+        // lake → basin + shore
         static void StampLake(Field f, Lake l)
         {
             // Cells beyond reach keep their previous cap.
@@ -146,13 +146,13 @@ namespace WelraTo
             int z0 = Mathf.Max(0, (int)((l.c.y - reach + h) / f.cell)), z1 = Mathf.Min(f.res - 1, (int)((l.c.y + reach + h) / f.cell));
             for (int j = z0; j <= z1; j++) for (int i = x0; i <= x1; i++)
             {
-                float dx = i * f.cell - h - l.c.x, dz = j * f.cell - h - l.c.y;   // dünyaya görə
+                float dx = i * f.cell - h - l.c.x, dz = j * f.cell - h - l.c.y;   // world offset from the centre
                 float d = Mathf.Sqrt(dx * dx + dz * dz);
                 float e = Edge(l, Mathf.Atan2(dz, dx));
-                float s = d / e;           // sahildə 1
+                float s = d / e;           // 1 at the shore
                 // Bowl is -2.4 at the centre and -1.5 at the shore, where the outer slope starts
                 // at the same value.
-                float depth = s < 1f ? -2.4f + 0.90f * s * s          // mərkəz ≈ -2.4 m hovuz
+                float depth = s < 1f ? -2.4f + 0.90f * s * s          // centre ≈ -2.4 m basin
                                      : -1.5f + (d - e) * 0.24f;
                 // Shallow apron outside the shore: -0.3 for 3 m, then rising 0.03 per metre,
                 // reaching 0 about 13 m out.
@@ -161,7 +161,7 @@ namespace WelraTo
             }
         }
 
-        // çay: mərkəz xətti boyunca disklər basılır
+        // river: discs stamped along the centre line
         static void Channel(Field f, System.Random rnd, Vector2 start, float heading, float width, float length, int depth, bool inlet)
         {
             float half = f.extent * 0.5f;
@@ -179,16 +179,16 @@ namespace WelraTo
                 float shelf = w * (inlet ? 6f : 12f);
                 // One braid period per shelf metres: width 10 gives 120 m, or 60 m for the inlet.
                 bphase += (1f / shelf) * 6.283f;
-                yaw += (Mathf.PerlinNoise(wiggle, t * 0.01f) - 0.5f) * 0.03f;   // yumşaq sinuoz
+                yaw += (Mathf.PerlinNoise(wiggle, t * 0.01f) - 0.5f) * 0.03f;   // gentle meander
                 if (!inlet)
                 {
-                    // bazaya yaxınlaşanda ondan uzağa dönür
+                    // turns away from the base when it comes near
                     float gd = p.magnitude;
                     if (gd < 165f) { float rep = Mathf.Atan2(p.y, p.x);
                         // Inside 165 m the heading turns toward pointing away from the origin,
                         // weight 0.04 at 105 m fading to 0 at 165 m.
                         yaw = Mathf.LerpAngle(yaw * Mathf.Rad2Deg, rep * Mathf.Rad2Deg, 0.04f * (1f - (gd - BaseClear) / 60f)) * Mathf.Deg2Rad; }
-                    // şimala qalxmasın — -Z tərəfə yönəlir
+                    // keep it from running north — steer toward -Z
                     if (p.y > -5f) yaw = Mathf.LerpAngle(yaw * Mathf.Rad2Deg, -90f, 0.03f) * Mathf.Deg2Rad;
                 }
                 // Braid sway enters only this step's heading, not yaw, so it oscillates instead of
@@ -199,7 +199,7 @@ namespace WelraTo
                 if (Mathf.Abs(p.x) > half - 8 || Mathf.Abs(p.y) > half - 8) break;
                 // Ordinary channels stop at the base radius or past z = 30; the inlet ignores
                 // both.
-                if (!inlet && (p.magnitude < BaseClear || p.y > 30f)) break;   // baza zonasına girmir
+                if (!inlet && (p.magnitude < BaseClear || p.y > 30f)) break;   // stays out of the base zone
 
                 // Width 10 gives a bed at -1.95 m, with the inlet 0.4 m lower.
                 float bottom = -1.45f - 0.05f * w - (inlet ? 0.40f : 0f);
@@ -208,7 +208,7 @@ namespace WelraTo
                 // depth < 2 allows two levels of forks; a child runs to completion on the shared
                 // rnd before this walk continues.
                 if (!inlet && depth < 2 && t > nextFork && w > 3.2f)
-                {   // braided dərə: budaq ayrılır
+                {   // braided stream: a branch splits off
                     float side = rnd.NextDouble() < 0.5 ? -1f : 1f;
                     Channel(f, rnd, p, hd + side * Mathf.Lerp(0.6f, 1.1f, (float)rnd.NextDouble()),
                             w * 0.62f, (length - t) * Mathf.Lerp(0.45f, 0.75f, (float)rnd.NextDouble()), depth + 1, false);
@@ -247,9 +247,9 @@ namespace WelraTo
             {
                 float x = ((float)rnd.NextDouble() * 2 - 1) * (half - 30), z = ((float)rnd.NextDouble() * 2 - 1) * (half - 30);
                 // u³ skews toward small radii: u 0.5 on the Moon gives 4 + 42/8 ≈ 9.3 m.
-                float u = (float)rnd.NextDouble(); float r = Mathf.Lerp(4.0f, maxR, u * u * u);   // kiçiklər böyüklərdən çox
+                float u = (float)rnd.NextDouble(); float r = Mathf.Lerp(4.0f, maxR, u * u * u);   // more small ones than big ones
                 // A rejected crater is skipped, not redrawn, so fewer than count may appear.
-                if (new Vector2(x, z).magnitude < 55 + r * 1.4f) continue;         // bazanın yanında krater yoxdur
+                if (new Vector2(x, z).magnitude < 55 + r * 1.4f) continue;         // no craters next to the base
                 float rim = r * 1.45f;
                 int x0 = Mathf.Max(0, (int)((x - rim + half) / f.cell)), x1 = Mathf.Min(f.res - 1, (int)((x + rim + half) / f.cell) + 1);
                 int z0 = Mathf.Max(0, (int)((z - rim + half) / f.cell)), z1 = Mathf.Min(f.res - 1, (int)((z + rim + half) / f.cell) + 1);
@@ -259,7 +259,7 @@ namespace WelraTo
                     if (d >= 1.4f) continue;
                     // Floor -0.3r at the centre, rim +0.1r at d = 1, falling to 0 at d = 1.4; r 20
                     // gives -6 and +2.
-                    float h = d < 1f ? (d * d - 1f) * r * 0.30f + 0.10f * r * Mathf.Pow(d, 6f)   // kasa + çıxıntı
+                    float h = d < 1f ? (d * d - 1f) * r * 0.30f + 0.10f * r * Mathf.Pow(d, 6f)   // bowl + rim
                                      : 0.10f * r * Mathf.Pow(1f - (d - 1f) / 0.4f, 2f);
                     // Added, so overlapping craters stack.
                     f.add[j, i] += h * (moon ? 1f : 0.6f);
