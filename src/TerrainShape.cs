@@ -96,12 +96,12 @@ namespace WelraTo
             }
 
             // 3) INLET — a channel toward +Z from the lake that reaches farthest north
-            Lake south = null; float deepest = float.MinValue;
+            Lake source = null; float northmost = float.MinValue;
             foreach (var l in lakes)
-                if (Mathf.Abs(l.c.x) > BaseClear + 80f && l.c.y + l.r > deepest) { deepest = l.c.y + l.r; south = l; }
-            if (south != null)
+                if (Mathf.Abs(l.c.x) > BaseClear + 80f && l.c.y + l.r > northmost) { northmost = l.c.y + l.r; source = l; }
+            if (source != null)
             {
-                var s0 = south.c + new Vector2(0f, Edge(south, Mathf.PI * 0.5f) * 0.9f);
+                var s0 = source.c + new Vector2(0f, Edge(source, Mathf.PI * 0.5f) * 0.9f);
                 // Length 140 - s0.y aims the walk near z = 140, but sway and edge stops can end it
                 // sooner; a start beyond 140 stamps nothing.
                 Channel(f, rnd, s0, Mathf.PI * 0.5f, 16f, 140f - s0.y, 0, true);
