@@ -91,8 +91,7 @@ public static class Surf {
   static Texture2D NewTex(int s, bool linear, string name) {
     // Square RGBA32 with mipmaps and Repeat wrap, since every generated texture is sampled as a
     // tile.
-    var t = new Texture2D(s, s, TextureFormat.RGBA32, true, linear) { wrapMode = TextureWrapMode.Repeat, anisoLevel = 6, filterMode = FilterMode.Trilinear, name = name };
-    return t;
+    return new Texture2D(s, s, TextureFormat.RGBA32, true, linear) { wrapMode = TextureWrapMode.Repeat, anisoLevel = 6, filterMode = FilterMode.Trilinear, name = name };
   }
   // Tangent-space normal map from a tileable height field (Sobel-ish via central differences).
   static Texture2D NormalFromHeight(float[] h, int s, float strength, string name) {
