@@ -358,9 +358,9 @@ public static class Surf {
       for (int x = 0; x < s; x++) {
         // Diagonal bands 32 px wide. Since 128 is a multiple of the 64 px period, the bands line
         // up across the tile edge.
-        bool y1 = (((x + y) / 32) % 2) == 0;
+        bool yellow = (((x + y) / 32) % 2) == 0;
         float grain = Mathf.PerlinNoise(x * 0.1f, y * 0.1f) * 0.15f;
-        var cC = y1 ? new Color(1f, 0.75f, 0.1f) * (0.92f - grain) : new Color(0.08f, 0.08f, 0.08f);
+        var cC = yellow ? new Color(1f, 0.75f, 0.1f) * (0.92f - grain) : new Color(0.08f, 0.08f, 0.08f);
         px[y * s + x] = new Color(cC.r, cC.g, cC.b, 1f);
       }
     albedo.SetPixels32(px); albedo.Apply(true);
