@@ -555,8 +555,8 @@ namespace WelraTo
         /// front edge; as the trucks spread, the brackets move out to the corners.</summary>
         void PoseCables()
         {
-            var hR = trucks[0].TransformPoint(new Vector3(0, 0.55f, -1.9f));
-            var hL = trucks[1].TransformPoint(new Vector3(0, 0.55f, -1.9f));
+            var hL = trucks[0].TransformPoint(new Vector3(0, 0.55f, -1.9f));
+            var hR = trucks[1].TransformPoint(new Vector3(0, 0.55f, -1.9f));
             var bL = trailer.TransformPoint(new Vector3(-0.91f, 0.6f, DeckHalf));
             var bR = trailer.TransformPoint(new Vector3(0.91f, 0.6f, DeckHalf));
             var bC = trailer.TransformPoint(new Vector3(0f, 0.6f, DeckHalf));
@@ -564,8 +564,8 @@ namespace WelraTo
             var near = trucks[1].TransformPoint(new Vector3(0, 0.55f, 1.9f));
             // At side 0, truck 0 tows truck 1 and truck 1 tows the centre bracket. At side 1, each
             // truck tows its own corner bracket at ±0.91 m.
-            Cable(0, hR, Vector3.Lerp(near, bL, side));
-            Cable(1, hL, Vector3.Lerp(bC, bR, side));
+            Cable(0, hL, Vector3.Lerp(near, bL, side));
+            Cable(1, hR, Vector3.Lerp(bC, bR, side));
         }
 
         void Cable(int i, Vector3 a, Vector3 b)
