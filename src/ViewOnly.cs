@@ -432,7 +432,7 @@ namespace WelraTo
             for (int i = 0; i < 5; i++)
                 foreach (float sx in new[] { -1f, 1f })
                     KitPro.Cyl(trailer, new Vector3(sx * DeckW * 0.36f + 0.16f, 0.24f, Mathf.Lerp(-1.45f, 1.45f, i / 4f)),
-                        0.24f, StandH, tyre, 0.03f, new Vector3(0, 0, 90));
+                        0.24f, 0.32f, tyre, 0.03f, new Vector3(0, 0, 90));
             // raised deck standards in a ring on the deck
             for (int i = 0; i < 10; i++)
             {
@@ -606,7 +606,7 @@ namespace WelraTo
             foreach (var c in cables) c.gameObject.SetActive(false);
             Tween.Scale(trailer, Vector3.one * 0.02f, 0.6f, Ease.InBack);
             foreach (var t in trucks) Tween.Scale(t, Vector3.one * 0.02f, 0.6f, Ease.InBack);
-            Destroy(gameObject, DeckTop);
+            Destroy(gameObject, 0.8f);
         }
     }
 }
