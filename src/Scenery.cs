@@ -55,9 +55,9 @@ namespace WelraTo
                     if (id == SiteId.Earth)
                     {
                         var sand      = Color.Lerp(new Color(0.80f, 0.76f, 0.66f), new Color(0.72f, 0.68f, 0.58f), mid * 0.7f + micro * 0.3f);
-                        var scrub     = Color.Lerp(new Color(0.42f, 0.40f, 0.34f), new Color(0.36f, 0.36f, 0.31f), micro);
+                        var damp      = Color.Lerp(new Color(0.42f, 0.40f, 0.34f), new Color(0.36f, 0.36f, 0.31f), micro);
                         var grass     = Color.Lerp(new Color(0.34f, 0.42f, 0.27f), new Color(0.44f, 0.50f, 0.33f), mid * 0.6f + micro * 0.4f);
-                        var bark      = new Color(0.27f, 0.30f, 0.27f);
+                        var wet       = new Color(0.27f, 0.30f, 0.27f);
                         float rr     = new Vector2(x0, z0).magnitude;
                         float wash = -1f;
                         // Zero inside 62 m of the centre, rising to 1 at 80 m; grassM is
@@ -67,12 +67,12 @@ namespace WelraTo
                         float gradeSand = Mathf.Clamp01(1f - (elev - wash - 0.10f) / 1.2f);
                         float grassM = Mathf.Clamp01((macro - 0.36f) * 3.2f) * (0.55f + 0.45f * gradeSand)
                                      * Mathf.Clamp01((elev - wash - 0.03f) * 8f) * charG;
-                        float barkM  = Mathf.Clamp01(1f - (elev - wash) / 0.32f);
-                        float sandM  = Mathf.Clamp01((wash - 0.05f - elev) * 4f);
+                        float dampM  = Mathf.Clamp01(1f - (elev - wash) / 0.32f);
+                        float wetM   = Mathf.Clamp01((wash - 0.05f - elev) * 4f);
                         float scrubM = Mathf.Clamp01((macro - 0.55f) * 4f) * (1f - slope) * (1f - charG) * 0.25f;
                         c = Color.Lerp(sand, grass, Mathf.Max(grassM, scrubM) * 0.9f);
-                        c = Color.Lerp(c, scrub, barkM * 0.85f);
-                        c = Color.Lerp(c, bark, sandM);
+                        c = Color.Lerp(c, damp, dampM * 0.85f);
+                        c = Color.Lerp(c, wet, wetM);
                         c = Color.Lerp(c, new Color(0.62f, 0.58f, 0.50f), slope * 0.4f);
                     }
                     else if (id == SiteId.Moon)
