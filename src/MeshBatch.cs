@@ -4,12 +4,12 @@ using UnityEngine.Rendering;
 
 namespace WelraTo
 {
-    // Materiala görə yığır — eyni material = BİR Mesh.
-    // Çağıran shared mesh verir.
+    // Batches by material — same material = ONE Mesh.
+    // The caller passes shared meshes.
     public class MeshBatch
     {
         static Mesh sphere;
-        public static Mesh Sphere   // scale ilə elipsoidə çevrilir
+        public static Mesh Sphere   // scale turns it into an ellipsoid
         {
             get
             {
@@ -67,7 +67,7 @@ namespace WelraTo
                 int verts = 0; foreach (var ci in list) verts += ci.mesh.vertexCount;
                 var mesh = new Mesh { name = name + "_" + m.name };
                 // 16-bit indices stop at 65,535, so larger merges switch to 32-bit.
-                if (verts > 65000) mesh.indexFormat = IndexFormat.UInt32;   // 16-bit indeks limiti
+                if (verts > 65000) mesh.indexFormat = IndexFormat.UInt32;   // 16-bit index limit
                 // One submesh per material, with each part's TRS applied.
                 mesh.CombineMeshes(list.ToArray(), true, true);
                 mesh.RecalculateBounds();
@@ -79,12 +79,12 @@ namespace WelraTo
             }
             // Clearing lets the same batch be filled and baked again; baking with nothing added
             // yields an empty object.
-            parts.Clear(); order.Clear();   // yenidən istifadə
+            parts.Clear(); order.Clear();   // reuse
             return go;
         }
     }
 
-    // İki nöqtə arasında uzanan silindr
+    // A cylinder stretched between two points
     public class Strut
     {
         public readonly Transform t;
@@ -96,7 +96,7 @@ namespace WelraTo
             // Zero scale hides a zero-length strut instead of normalising a zero vector.
             if (len < 0.0001f) { t.localScale = Vector3.zero; return; }
             t.localPosition = a;
-            t.localRotation = Quaternion.FromToRotation(Vector3.up, d / len);   // cyl16 Y oxu boyunca
+            t.localRotation = Quaternion.FromToRotation(Vector3.up, d / len);   // along Cyl16's Y axis
             t.localScale = new Vector3(r * 2f, len, r * 2f);
         }
     }
