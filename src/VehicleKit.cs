@@ -11,7 +11,7 @@ namespace WelraTo
         public static Material Glow(string key, Color c, float intensity)   // emissive/beacon material
         { return Mats.Emissive(c, c, intensity, "vehglow_" + key); }
 
-        // Paraboloid dish: radius r, kənar +depth hündürlükdə — iki üzlü
+        // Paraboloid dish: radius r, rim at height +depth — two-sided
         static readonly Dictionary<string, Mesh> meshes = new Dictionary<string, Mesh>();
         public static Mesh Dish(float r, float depth, int seg = 24, int rings = 5)
         {
@@ -93,7 +93,7 @@ namespace WelraTo
             meshes[key] = m; return m;
         }
 
-        // Parlayan disk: halqa + eyni materialla ortada disk, kölgəsiz.
+        // Glowing disc: a ring plus a disc in its middle with the same material, no shadows.
         public static GameObject BlurDisc(Transform parent, Vector3 localPos, Vector3 euler, float diameter, Color c, out Material mat)
         {
             // One material serves ring and core and is handed back, so a single change affects
@@ -103,9 +103,9 @@ namespace WelraTo
             ring.transform.localPosition = localPos;
                 // The 90° turn about X applies first, then euler orients the ring.
                 ring.transform.localRotation = Quaternion.Euler(euler) * Quaternion.Euler(90, 0, 0);
-            ring.transform.localScale = Vector3.one * diameter / 0.92f;   // dış radius ≈ diameter/2
+            ring.transform.localScale = Vector3.one * diameter / 0.92f;   // outer radius ≈ diameter/2
             var ringR = ring.GetComponent<MeshRenderer>(); ringR.shadowCastingMode = ShadowCastingMode.Off; ringR.receiveShadows = false;
-            // core: eyni emissive material, halqanın içində disk
+            // core: the same emissive material, a disc inside the ring
             var core = Kit.MeshObj("blurCore", ring.transform, Kit.Disc, mat);
             core.transform.localScale = Vector3.one * 0.95f;
             var coreR = core.GetComponent<MeshRenderer>(); coreR.shadowCastingMode = ShadowCastingMode.Off; coreR.receiveShadows = false;
