@@ -140,7 +140,7 @@ namespace WelraTo
                     else Tri.AddRange(new[]{baseV, baseV+2+i, baseV+1+i});
                 }
             }
-            var mesh=new Mesh(); mesh.name=key; me=mesh;
+            me=new Mesh(); me.name=key;
             me.SetVertices(V); me.SetNormals(Nn); me.SetUVs(0,UV); me.SetTriangles(Tri,0);
             me.RecalculateBounds(); me.RecalculateTangents();
             cache[key]=me;
@@ -193,28 +193,28 @@ namespace WelraTo
                 // Collar ring at the middle of each segment so the run
                 // isn't a featureless tube.
                 Vector3 mid = Vector3.Lerp(pts[i], pts[i + 1], .5f);
-                Vector3 dcut = (pts[i + 1] - pts[i]).normalized;
+                Vector3 dir = (pts[i + 1] - pts[i]).normalized;
                 // The collar is 0.12 long at 1.45× the pipe radius. A zero-length segment yields
-                // zero dcut, and both Pipe calls return null.
-                Pipe(p, mid - dcut * .06f, mid + dcut * .06f, r*1.45f, Surf.Trim, 12);
+                // zero dir, and both Pipe calls return null.
+                Pipe(p, mid - dir * .06f, mid + dir * .06f, r*1.45f, Surf.Trim, 12);
             }
         }
 
         public static void Railing(Transform p, Vector3 a, Vector3 b, float h = 1.05f)
         {
             float L = (b - a).magnitude;
-            // Posts are at most 1.6 apart, with at least 2, so steel − 1 is never zero. L = 5
+            // Posts are at most 1.6 apart, with at least 2, so posts − 1 is never zero. L = 5
             // gives 5 posts spaced 1.25.
-            int steel = Mathf.Max(2, Mathf.CeilToInt(L / 1.6f) + 1);
-            var hot = Surf.Hazard;
+            int posts = Mathf.Max(2, Mathf.CeilToInt(L / 1.6f) + 1);
+            var hazard = Surf.Hazard;
             // vertical standoffs
-            for (int i = 0; i < steel; i++)
+            for (int i = 0; i < posts; i++)
             {
-                Vector3 v = Vector3.Lerp(a, b, i / (float)(steel - 1));
+                Vector3 v = Vector3.Lerp(a, b, i / (float)(posts - 1));
                 Pipe(p, v, v + Vector3.up * h, .035f, Surf.Trim, 8);
             }
             // top rail in the hazard colour
-            Pipe(p, a + Vector3.up * h, b + Vector3.up * h, .04f, hot, 8);
+            Pipe(p, a + Vector3.up * h, b + Vector3.up * h, .04f, hazard, 8);
             // mid rail
             Pipe(p, a + Vector3.up * h*.5f, b + Vector3.up * h*.5f, .03f, Surf.Trim, 8);
         }
