@@ -126,7 +126,7 @@ namespace WelraTo
             if (s == null || s.id != SiteId.Earth) return 1f;
             var v = SiteEvents.VisitOn(s);
             // A visit that exists but is not Boosting gives 1, so Active is false for it as well.
-            return v && v.Boosting ? 1.25f : 1f;
+            return v && v.Boosting ? ElonVisit.Boost : 1f;
         }
 
         public static bool Active(Site s) => Factor(s) > 1f;
