@@ -89,10 +89,10 @@ namespace WelraTo
         static bool Clear(Site s, Vector3 p, float rad)
         {
             float y = s.HeightAt(p);
-            // A 2 m grid covers the disc, and the +0.01 keeps the last row despite float drift.
+            // Cell-sized steps cover the disc, and the +0.01 keeps the last row despite float drift.
             // Any blocked cell, or a height more than 0.8 m off the centre, rejects the spot.
-            for (float x = -rad; x <= rad + 0.01f; x += 2f)
-                for (float z = -rad; z <= rad + 0.01f; z += 2f)
+            for (float x = -rad; x <= rad + 0.01f; x += Grid.Cell)
+                for (float z = -rad; z <= rad + 0.01f; z += Grid.Cell)
                 {
                     if (x * x + z * z > rad * rad) continue;
                     Vector3 q = p + new Vector3(x, 0, z);
