@@ -34,13 +34,13 @@ namespace WelraTo
 
         public static float FuelFor(SiteId from, SiteId to)
         {
-            if (from == SiteId.Earth && to == SiteId.Moon) return 700;
-            if (from == SiteId.Moon && to == SiteId.Mars) return 900;
-            if (from == SiteId.Moon && to == SiteId.Earth) return 250;
-            // Any flight leaving Mars costs 450, whatever its destination. Earth to Mars falls
-            // through to 700 and is then refuelled at the Moon.
-            if (from == SiteId.Mars) return 450;
-            return 700;
+            if (from == SiteId.Earth && to == SiteId.Moon) return Defs.FuelEarthMoon;
+            if (from == SiteId.Moon && to == SiteId.Mars) return Defs.FuelMoonMars;
+            if (from == SiteId.Moon && to == SiteId.Earth) return Defs.FuelMoonEarth;
+            // Any flight leaving Mars costs FuelMarsReturn, whatever its destination. Earth to
+            // Mars falls through to the Earth-Moon burn and is then refuelled at the Moon.
+            if (from == SiteId.Mars) return Defs.FuelMarsReturn;
+            return Defs.FuelEarthMoon;
         }
 
         public string CanLaunch(Site from, SiteId to, float[] cargo, int crew)
@@ -73,7 +73,7 @@ namespace WelraTo
                 if (i != (int)Res.Propellant && cargo[i] > from.stock[i] + 0.01f)
                     return "Not enough " + RH.ResName((Res)i);
             }
-            if (total > 400) return "Cargo over capacity";
+            if (total > Defs.CargoCapacity) return "Cargo over capacity";
             if (to == SiteId.Mars && from.id == SiteId.Earth && GameManager.I.Site(SiteId.Moon).CountBuilt("depot") == 0)
                 return "Earth > Mars needs a Moon Propellant Depot to refuel";
             if (!GameManager.I.Site(to).unlocked && to == SiteId.Mars && from.id == SiteId.Earth)
@@ -491,9 +491,9 @@ namespace WelraTo
                 {
                     // arrived at Moon, needs refuel
                     var moon = gm.Site(SiteId.Moon);
-                    if (moon.stock[(int)Res.Propellant] >= 700f && moon.CountBuilt("depot") > 0)
+                    if (moon.stock[(int)Res.Propellant] >= Defs.FuelEarthMarsRefuel && moon.CountBuilt("depot") > 0)
                     {
-                        moon.Add(Res.Propellant, -700f);
+                        moon.Add(Res.Propellant, -Defs.FuelEarthMarsRefuel);
                         f.refueled = true; f.waitingFuel = false;
                         gm.Notify("Starship refuelling at the Lunar Depot", RH.Cyan, null, Sfx.Beep);
                         var depot = moon.Find(b => b.def.depot);
