@@ -51,14 +51,13 @@ namespace WelraTo
             UI.Outline(rt, RH.W(0.25f), 4); // the frame border
             r.caption = UI.Kicker(rt, "", 11);
             UI.Place(r.caption.rectTransform, new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 0), new Vector2(8, 4), new Vector2(-16, 18));
-            Radar me = r;
-            me.tex = new Texture2D(S, S, TextureFormat.RGBA32, false)
+            r.tex = new Texture2D(S, S, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Bilinear,
                 name = "Radar"
             };
-            img.texture = me.tex;
+            img.texture = r.tex;
             return r;
         }
 
@@ -124,9 +123,9 @@ namespace WelraTo
         {
             // Every redraw starts from the terrain copy, so moving objects leave no trail.
             System.Array.Copy(baseLayer, px, px.Length);
-            var org = new Color32(52, 53, 57, 255);
+            var padC = new Color32(52, 53, 57, 255);
             var bld = new Color32(205, 205, 214, 255);
-            var bldDmg = new Color32(120, 120, 126, 255);
+            var unbuilt = new Color32(120, 120, 126, 255);
             var brk = new Color32(255, 70, 60, 255);
             var hq = new Color32(255, 255, 255, 255);
             var shipC = new Color32(255, 255, 255, 255);
@@ -134,8 +133,8 @@ namespace WelraTo
             var bot = new Color32(255, 255, 255, 255);
             var cre = new Color32(120, 230, 150, 255);
             // The graded pads, under the buildings that stand on them.
-            for (int i = 0; i < 64; i++) for (int j = 0; j < 64; j++)
-                    if (site.HasPad(i, j)) { Vector2 p = ToPx(site.Origin + Grid.CellCentre(i, j)); float h = S / Span; FillRect(p.x - h, p.y - h, p.x + h, p.y + h, org); }
+            for (int i = 0; i < Grid.N; i++) for (int j = 0; j < Grid.N; j++)
+                    if (site.HasPad(i, j)) { Vector2 p = ToPx(site.Origin + Grid.CellCentre(i, j)); float h = S / Span; FillRect(p.x - h, p.y - h, p.x + h, p.y + h, padC); }
 
             // buildings
             foreach (var b in site.buildings)
@@ -150,7 +149,7 @@ namespace WelraTo
                 float hw = (turned ? sz.z : sz.x) * 0.5f / Span * S, hh = (turned ? sz.x : sz.z) * 0.5f / Span * S;
                 Vector2 p = ToPx(b.transform.position);
                 // Broken takes priority over unbuilt, and unbuilt over HQ.
-                Color32 c = b.Broken ? brk : (!b.Built ? bldDmg : (b.def.hq ? hq : bld));
+                Color32 c = b.Broken ? brk : (!b.Built ? unbuilt : (b.def.hq ? hq : bld));
                 FillRect(p.x - hw, p.y - hh, p.x + hw, p.y + hh, c);
             }
             // parked ships
