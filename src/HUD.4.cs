@@ -22,7 +22,7 @@ namespace WelraTo
         readonly System.Collections.Generic.List<JuicyButton> destBtns = new System.Collections.Generic.List<JuicyButton>();
         readonly System.Collections.Generic.Dictionary<Res, Text> cargoVals = new System.Collections.Generic.Dictionary<Res, Text>();
         readonly System.Collections.Generic.Dictionary<Res, RectTransform> cargoRows = new System.Collections.Generic.Dictionary<Res, RectTransform>();
-        readonly float[] cargo = new float[8];      // per-resource payload lots (tonnes)
+        readonly float[] cargo = new float[RH.ResCount];      // per-resource payload lots (tonnes)
         SiteId planTo = SiteId.Moon;
 
         /// Shows or hides the site-visit pill and pulses it while shown.
@@ -90,7 +90,7 @@ namespace WelraTo
         int cat = -1;
         bool buildOpen = true;
         int prevSpeed = 1;
-        readonly System.Collections.Generic.List<(BuildingDef def, JuicyButton btn, Text name, Image thumb, Text sub)>
+        readonly System.Collections.Generic.List<(BuildingDef def, JuicyButton btn, Text cost, Image thumb, Text locked)>
             cards = new System.Collections.Generic.List<(BuildingDef, JuicyButton, Text, Image, Text)>();
         readonly JuicyButton[] catTabs = new JuicyButton[4];
         readonly Image[] catDots = new Image[4];
@@ -119,24 +119,24 @@ namespace WelraTo
             var dest = gm.Site(planTo);
 
             // A suggestion replaces the current plan rather than adding to it, crew included.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < RH.ResCount; i++)
             {
                 cargo[i] = 0f;
             }
             crew = 0;
             // Same 400 t hold limit that Adjust and UpdatePlanner use.
-            float room = 400f;
+            float room = Defs.CargoCapacity;
 
             bool feedHere = planTo == SiteId.Earth; // Earth needs no supplies flown in
             if (!feedHere)
             {
                 // Life support first, sized to the crew the destination will have after arrival.
-                int crew = (dest.unlocked ? dest.colonists.Count : planTo == SiteId.Moon ? 2 : 4) + 3;
+                int people = (dest.unlocked ? dest.colonists.Count : planTo == SiteId.Moon ? 2 : 4) + 3;
                 // A negative shortfall needs no guard, because Load floors it and returns below 1
                 // t.
-                Load(Res.Oxygen, crew * dest.O2PerMin * 20f - Have(Res.Oxygen));
-                Load(Res.Food, crew * dest.FoodPerMin * 20f - Have(Res.Food));
-                Load(Res.Water, crew * dest.WaterPerMin * 20f - Have(Res.Water));
+                Load(Res.Oxygen, people * dest.O2PerMin * 20f - Have(Res.Oxygen));
+                Load(Res.Food, people * dest.FoodPerMin * 20f - Have(Res.Food));
+                Load(Res.Water, people * dest.WaterPerMin * 20f - Have(Res.Water));
                 Load(Res.Steel, 300f - Have(Res.Steel));
                 // Propellant is only suggested for a settled Moon with a depot, up to 1400 t.
                 if (planTo == SiteId.Moon && dest.unlocked && dest.CountBuilt("depot") > 0)
@@ -189,7 +189,7 @@ namespace WelraTo
             }
             if (feedback)
             {
-                float n = 400f - room;
+                float n = Defs.CargoCapacity - room;
                 Toast(n < 1f && crew == 0
                     ? (feedHere ? "Earth needs nothing shipped back" : "Nothing spare at " + RH.SiteName(from.id) + " to send")
                     : "Payload suggested: " + Mathf.RoundToInt(n) + " t" + (crew > 0 ? " + " + crew + " crew" : ""),
@@ -234,13 +234,13 @@ namespace WelraTo
             float step = Input.GetKey(KeyCode.LeftShift) ? 100f : 25f;
             var from = Origin();
             float total = 0f;
-            for (int i = 1; i < 8; i++) { total += cargo[i]; }
+            for (int i = 1; i < RH.ResCount; i++) { total += cargo[i]; }
             // Propellant needed for the flight itself cannot be loaded as cargo.
             float avail = r == Res.Propellant
                 ? Mathf.Max(0f, from.stock[(int)r] - Flights.FuelFor(from.id, planTo)) : from.stock[(int)r];
             // The upper bound is free hold room plus what this resource already holds. With 380 t
             // loaded, 50 t of it this resource, the maximum is 70.
-            float v = Mathf.Clamp(cargo[(int)r] + dir * step, 0f, Mathf.Min(avail, cargo[(int)r] + 400f - total));
+            float v = Mathf.Clamp(cargo[(int)r] + dir * step, 0f, Mathf.Min(avail, cargo[(int)r] + Defs.CargoCapacity - total));
             v = Mathf.Floor(v);
             // A step that changes nothing, at zero or at a limit, gets error feedback instead.
             if (Mathf.Approximately(v, cargo[(int)r]))
@@ -530,14 +530,14 @@ namespace WelraTo
             if (free) crew = 0;
 
             planCrew.text = free ? "-" : crew + " / " + 6;
-            planCargoFill.fillAmount = total / 400f;
-            planCargo.text = "Cargo " + total.ToString("0") + " / " + 400f + "  t";
+            planCargoFill.fillAmount = total / Defs.CargoCapacity;
+            planCargo.text = "Cargo " + total.ToString("0") + " / " + Defs.CargoCapacity + "  t";
             float fuel = Flights.FuelFor(from.id, planTo);
             // Stock must cover the burn plus any propellant carried as cargo.
             bool canFuel = from.stock[(int)Res.Propellant] >= fuel + cargo[(int)Res.Propellant];
             planFuel.text = "Fuel " + UI.Col(fuel.ToString("0"), canFuel ? RH.Green : RH.Red)
                 + " / " + Mathf.FloorToInt(from.stock[(int)Res.Propellant]) + " propellant"
-                + (planTo == SiteId.Mars && from.id == SiteId.Earth ? "\n<size=15>+" + 700f + " refuel at the Lunar Depot</size>" : "");
+                + (planTo == SiteId.Mars && from.id == SiteId.Earth ? "\n<size=15>+" + Defs.FuelEarthMarsRefuel + " refuel at the Lunar Depot</size>" : "");
             float risk = gm.flights.launches == 0 ? 0f : from.weather.LaunchRisk;
             var riskCol = risk < 0.05f ? RH.Green : risk < 0.2f ? RH.Gold : RH.Red;
             string desc = from.weather.state == SiteWeather.State.Storm ? from.weather.StormName
@@ -660,7 +660,7 @@ namespace WelraTo
             // One row per shipped resource (slot 0, credits, never flies). The buttons carry the
             // resource so each label is distinct.
             float y = -164;
-            for (int r = 1; r < 8; r++)
+            for (int r = 1; r < RH.ResCount; r++)
             {
                 var res = (Res)r;
                 var row = UI.Rect(plannerRoot, "Cargo_" + res);
