@@ -172,7 +172,7 @@ namespace WelraTo
             }));
         }
 
-        (Text cost, Image thumb, Text lock2) Card(JuicyButton b, BuildingDef def)
+        (Text cost, Image thumb, Text locked) Card(JuicyButton b, BuildingDef def)
         {
             b.label.text = "";
             // thumbnail
@@ -296,16 +296,16 @@ namespace WelraTo
             var s = b.site;
             if (b.def.highBay || b.def.shipyard) // Build Starship
             {
-                // Steel: 220 at the Earth complex, 180 elsewhere. Credits follow on the next line:
-                // 600 or 450.
-                float cost = s.id == SiteId.Earth ? 220 : 180;
-                float cr = s.id == SiteId.Earth ? 600 : 450;
+                // Steel, then credits on the next line: Earth prices at the Earth complex, Moon
+                // prices elsewhere.
+                float steel = s.id == SiteId.Earth ? Defs.EarthShipSteel : Defs.MoonShipSteel;
+                float cr = s.id == SiteId.Earth ? Defs.EarthShipCredits : Defs.MoonShipCredits;
                 // shipBuild of 0 or more means an assembly is running. The checks run before
                 // Spend, so a refused start costs nothing.
                 if (s.shipBuild >= 0) { Toast("Already assembling a Starship", RH.Gold); return; }
                 if (s.LaunchSite() == null) { Toast($"Build a {(s.id == SiteId.Earth ? "Launch Tower" : "Lunar Launch Pad")} first", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
-                if (!s.CanAfford(cr, cost)) { Toast($"Need ${cr} and {cost} steel", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
-                s.Spend(cr, cost); s.shipBuild = 0;
+                if (!s.CanAfford(cr, steel)) { Toast($"Need ${cr} and {steel} steel", RH.Red); Audio.Play(Sfx.Error, 1, 1, .06f); return; }
+                s.Spend(cr, steel); s.shipBuild = 0;
                 Juice.FloatText(b.Top, "STARSHIP ASSEMBLY STARTED", RH.White, 1.1f); FX.Sparks(b.Top, RH.Gold, 40, 8);
                 Audio.Play(Sfx.Build, 1, .8f, .06f);
             }
