@@ -125,9 +125,9 @@ namespace WelraTo
             victory = UI.Fill(UI.Rect(overlay, "Victory"));
             victoryCG = victory.gameObject.AddComponent<CanvasGroup>();
             UI.Fill(UI.Panel(victory, "Bg", new Color(0.02f, 0.01f, 0.01f, 0.82f), 0, true).rectTransform);
-            var vLp = UI.Kicker(victory, "MISSION ACCOMPLISHED", 18, .7f);
-            vLp.alignment = TextAnchor.MiddleCenter;
-            UI.Place(vLp.rectTransform, new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(0, 260), new Vector2(1200, 40));
+            var vKicker = UI.Kicker(victory, "MISSION ACCOMPLISHED", 18, .7f);
+            vKicker.alignment = TextAnchor.MiddleCenter;
+            UI.Place(vKicker.rectTransform, new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(0, 260), new Vector2(1200, 40));
             UI.Place(UI.Label(victory, "HUMANITY IS\nMULTIPLANETARY", 96, Color.white, UI.Head, TextAnchor.MiddleCenter).rectTransform,
                 new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(0, 130), new Vector2(1600, 240));
             victoryStats = UI.Label(victory, "", 24, RH.TextLo, UI.Bold, TextAnchor.UpperCenter);
