@@ -3,7 +3,7 @@ using UnityEngine;
 namespace WelraTo
 {
     // Loader of the imported models (Starship and the tower from Rocket.blend, the community
-    // Cybertruck and Tesla Bot with its Mixamo clips; credits in HUD.3). The art lives in
+    // Cybertruck and Tesla Bot with its Mixamo clips; credits in HUD.Menus). The art lives in
     // Resources/Models and does not ship with the sources: where it is missing each model is a
     // plain placeholder built from Kit pieces that keeps the same pivots and names.
     public static class ModelLib
