@@ -33,7 +33,7 @@ namespace WelraTo
         public const float FuelMoonEarth = 250;
         public const float FuelMarsReturn = 450;
         public const float CargoCapacity = 400;   // any resource, mixed
-        public const int CrewSeats = 6;           // minimum to fly
+        public const int CrewSeats = 6;           // most crew a ship carries
 
         /// <summary>
         /// The fee is 8 credits at the Earth pad and 4 anywhere else.

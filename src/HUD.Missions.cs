@@ -177,14 +177,14 @@ namespace WelraTo
                 if (feedHere)
                 {
                     // Crew heads home to Earth, leaving two behind.
-                    crew = Mathf.Min(6, from.colonists.Count > 2 ? from.colonists.Count - 2 : 0);
+                    crew = Mathf.Min(Defs.CrewSeats, from.colonists.Count > 2 ? from.colonists.Count - 2 : 0);
                 }
                 else if (dest.unlocked)
                 {
                     int beds = Mathf.Max(0, dest.housing - dest.colonists.Count);
                     // From Earth only free beds and the cap of 6 limit crew. Elsewhere the
                     // origin's colonists limit it too.
-                    crew = Mathf.Min(6, beds, from.id == SiteId.Earth ? 6 : from.colonists.Count);
+                    crew = Mathf.Min(Defs.CrewSeats, beds, from.id == SiteId.Earth ? Defs.CrewSeats : from.colonists.Count);
                 }
             }
             if (feedback)
@@ -529,7 +529,7 @@ namespace WelraTo
             // flights.
             if (free) crew = 0;
 
-            planCrew.text = free ? "-" : crew + " / " + 6;
+            planCrew.text = free ? "-" : crew + " / " + Defs.CrewSeats;
             planCargoFill.fillAmount = total / Defs.CargoCapacity;
             planCargo.text = "Cargo " + total.ToString("0") + " / " + Defs.CargoCapacity + "  t";
             float fuel = Flights.FuelFor(from.id, planTo);
@@ -673,8 +673,8 @@ namespace WelraTo
             var crewRow = UI.Rect(plannerRoot, "Crew");
             UI.Place(crewRow, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 1), new Vector2(20, y), new Vector2(-40, 34));
             planCrew = PlanRow(crewRow, "CREW", RH.TextHi, "CREW",
-                () => { crew = Mathf.Clamp(crew - 1, 0, 6); Tween.Punch(planCrew.transform, 0.25f, 0.25f); },
-                () => { crew = Mathf.Clamp(crew + 1, 0, 6); Tween.Punch(planCrew.transform, 0.25f, 0.25f); });
+                () => { crew = Mathf.Clamp(crew - 1, 0, Defs.CrewSeats); Tween.Punch(planCrew.transform, 0.25f, 0.25f); },
+                () => { crew = Mathf.Clamp(crew + 1, 0, Defs.CrewSeats); Tween.Punch(planCrew.transform, 0.25f, 0.25f); });
             y -= 50;
 
             planCargo = UI.Label(plannerRoot, "", 15, RH.TextHi, UI.Mono);
