@@ -296,10 +296,10 @@ namespace WelraTo
             s.unlocked = true; s.clock = 0.06f; // pre-dawn
             // A 4×4 pad block on cells 30..33 in each axis, centred on cell 32, which OnLanded
             // maps to the site origin.
-            for (int gx = -2; gx < 2; gx++) for (int gz = -2; gz < 2; gz++) s.SetPad(32 + gx, 32 + gz, true);
+            for (int gx = -2; gx < 2; gx++) for (int gz = -2; gz < 2; gz++) s.SetPad(Grid.N / 2 + gx, Grid.N / 2 + gz, true);
             var hq = Building.Create(Defs.HQ(SiteId.Earth), s, s.Ground(s.Origin), 0f, true);
             hq.padCoverage = 1f;
-            s.stock[1] = 40; s.stock[2] = 60;
+            s.stock[(int)Res.Ore] = 40; s.stock[(int)Res.Steel] = 60;
             RefreshUnits(s);
         }
 
@@ -862,7 +862,7 @@ namespace WelraTo
                 var hqDef = Defs.HQ(dest.id);
                 // Cells are 2 units wide with cell 32 at the origin. Cell (40, 28) gives an offset
                 // of (16, 0, -8). The HQ sits at that cell, not exactly at the landing spot.
-                var p = dest.Ground(dest.Origin + new Vector3((loc.x - 32) * Grid.Cell, 0, (loc.y - 32) * Grid.Cell));
+                var p = dest.Ground(dest.Origin + new Vector3((loc.x - Grid.N / 2) * Grid.Cell, 0, (loc.y - Grid.N / 2) * Grid.Cell));
                 var hq = Building.Create(hqDef, dest, p, 0f, true);
                 hq.padCoverage = 1f;
                 FX.Dust(p, 10f, DustColor(dest.id), 60);
