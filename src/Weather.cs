@@ -274,7 +274,7 @@ namespace WelraTo
             // launch at 0.3 s.
             float dur = gun != null ? 1.6f : 1.1f; float t0 = 0f;
             float mspeed = 45f;
-            Transform miss = null;
+            Transform missile = null;
             bool fired = false;
             while (t0 < dur)
             {
@@ -290,23 +290,23 @@ namespace WelraTo
                     if (!fired && t0 >= 0.3f)
                     {
                         fired = true;
-                        miss = DefenseTurret.Interceptor(gun.muzzle);
+                        missile = DefenseTurret.Interceptor(gun.muzzle);
                         if (viewed) { Audio.Play(Sfx.Whoosh, 0.7f, 1.7f, 0.06f); FX.Sparks(gun.muzzle.position, new Color(1, 0.8f, 0.5f), 14, 6f); }
                     }
-                    if (miss != null)
+                    if (missile != null)
                     {
                         // The interceptor accelerates by 240 units/s² from 45. After 1 s it moves
                         // at 285 units/s.
                         mspeed += dt * 240f;
-                        Vector3 d = rock.transform.position - miss.position;
-                        miss.rotation = Quaternion.RotateTowards(miss.rotation, Quaternion.LookRotation(d), dt * 900f);
-                        miss.position += miss.forward * mspeed * dt;
+                        Vector3 d = rock.transform.position - missile.position;
+                        missile.rotation = Quaternion.RotateTowards(missile.rotation, Quaternion.LookRotation(d), dt * 900f);
+                        missile.position += missile.forward * mspeed * dt;
                         // Resolution is forced at 86% of the flight (1.376 s of 1.6 s) even
                         // without proximity, so the outcome always lands before impact.
                         if (d.magnitude < 3f || t0 > dur * 0.86f)
                         {
-                            var at = willHit ? rock.transform.position : miss.position;
-                            Fizzle(miss.gameObject); miss = null;
+                            var at = willHit ? rock.transform.position : missile.position;
+                            Fizzle(missile.gameObject); missile = null;
                             if (willHit)
                             {
                                 intercepts++;
@@ -328,7 +328,7 @@ namespace WelraTo
                 }
                 yield return null;
             }
-            if (miss != null) Fizzle(miss.gameObject);
+            if (missile != null) Fizzle(missile.gameObject);
             Fizzle(rock);
 
             // impact
