@@ -461,8 +461,8 @@ namespace WelraTo
                     // domain-warped closed basins (below 0.38) and thin veins
                     float qx = u + (TileN(u, v, 3f, 4f) - 0.5f) * 0.12f;
                     float qz = v + (TileN(u, v, 3f, 9f) - 0.5f) * 0.12f;
-                    float cun = TileN(qx, qz, 4f, 1f);
-                    float ver = Mathf.Abs(TileN(qx, qz, 8f, 2f) - 0.5f);
+                    float basin = TileN(qx, qz, 4f, 1f);
+                    float veinDist = Mathf.Abs(TileN(qx, qz, 8f, 2f) - 0.5f);
                     float fine = TileN(u, v, 12f, 3f);
                     float major  = TileN(u, v, 48f, 5f);
                     var sand = Color.Lerp(new Color(0.78f, 0.74f, 0.64f), new Color(0.70f, 0.66f, 0.56f), major);
@@ -470,9 +470,9 @@ namespace WelraTo
                     var scrub = Color.Lerp(new Color(0.20f, 0.32f, 0.36f), new Color(0.26f, 0.37f, 0.40f), major);
                     float gr = Mathf.Clamp01((fine - 0.42f) * 3f) * 0.85f;
                     var c = Color.Lerp(sand, grass, gr);
-                    // Vein weight is 1 in closed basins (cun below 0.34, ramping to 0 at 0.38) and
-                    // along thin lines where ver is within 0.03 of the mid value.
-                    float vein = Mathf.Max(Mathf.Clamp01((0.38f - cun) / 0.04f), Mathf.Clamp01(1f - ver / 0.03f));
+                    // Vein weight is 1 in closed basins (basin below 0.34, ramping to 0 at 0.38) and
+                    // along thin lines where veinDist is within 0.03 of the mid value.
+                    float vein = Mathf.Max(Mathf.Clamp01((0.38f - basin) / 0.04f), Mathf.Clamp01(1f - veinDist / 0.03f));
                     c = Color.Lerp(c, new Color(0.42f, 0.40f, 0.34f), Mathf.Clamp01(vein * 1.6f) * 0.7f);
                     c = Color.Lerp(c, scrub, vein);
                     px[z * 1024 + x] = c;
